@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace HaldorWagonMod;
+
+internal sealed class NomadBed
+{
+    public float[] center;
+    public float[] size;
+    public float[] anchor;
+    public float[] angles;
+}
