@@ -1,0 +1,35 @@
+using System.Linq;
+using HaldorWagonMod;
+using UnityEngine;
+using Xunit;
+
+namespace Tests;
+
+public sealed class StartTests : HostTest
+{
+	[Fact]
+	public void LoadBindsSettingsAppliesPatchesAndBuildsBothWagons()
+	{
+		Assert.True(Logged("AllowHumanPulling=False FloatOnWater=True"));
+		Assert.True(Logged("Patch applied: HaldorWagonMod.LoxWagonController+PersistHitchTarget"));
+		Assert.True(Logged("Built Lox Wagon (LoxWagon)."));
+		Assert.True(Logged("Nomad cabin and interactions initialized."));
+		Assert.False(Log.Any(l => l.StartsWith("Warning") && l.Contains("failed")));
+		PieceTable hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+		Assert.Contains(ZNetScene.instance.GetPrefab(HaldorWagonPlugin.FreightPrefab), hammer.m_pieces);
+		Assert.Contains(ZNetScene.instance.GetPrefab(HaldorWagonPlugin.NomadPrefab), hammer.m_pieces);
+	}
+
+	[Fact]
+	public void PlacedWagonsAreLiveWithTheirParts()
+	{
+		Do("place freight 0 0 0");
+		Assert.True(Host.Wagon.GetComponent<ZNetView>().IsValid());
+		Assert.NotNull(Host.Wagon.transform.Find("CargoAccess1"));
+		Assert.NotNull(Host.Wagon.GetComponent<ArticulatedChassis>());
+		Do("place nomad 10 0 0");
+		Assert.Null(Host.Wagon.transform.Find("CargoAccess1"));
+		Assert.NotNull(Host.Wagon.GetComponent<ExpeditionCamp>());
+		Assert.Contains("LoxWagonNomad", Do("parts TravelBedAccess"));
+	}
+}
