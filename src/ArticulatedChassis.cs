@@ -39,8 +39,8 @@ public sealed class ArticulatedChassis : MonoBehaviour
         if (Preview) return;
         Rigidbody body = GetComponent<Rigidbody>();
         VisualWheelRotation visual = GetComponent<VisualWheelRotation>();
-        Turntable = Part("ChassisTurntable", new Vector3(0f, 1.25f, -2f), 40f, body);
-        Carrier = Part("ChassisCarrier", new Vector3(0f, 1.25f, 2f), 40f, body);
+        Turntable = Part("ChassisTurntable", new Vector3(0f, 1.25f, -2f), 40f);
+        Carrier = Part("ChassisCarrier", new Vector3(0f, 1.25f, 2f), 40f);
         // Front axle and rear axle beam; both hinge on the body: the turntable steers, the carrier rolls.
         foreach (Rigidbody axle in new[] { Turntable, Carrier })
         {
@@ -58,7 +58,7 @@ public sealed class ArticulatedChassis : MonoBehaviour
             Transform shown = visual != null && visual.Wheels != null && visual.Wheels.Length == 4 ? visual.Wheels[i] : null;
             Vector3 at = shown != null ? transform.InverseTransformPoint(shown.position) : new Vector3((i % 2 == 1 ? 1 : -1) * 1.44284f, 1f, i < 2 ? -2f : 2f);
             Rigidbody axle = i < 2 ? Turntable : Carrier;
-            Rigidbody wheel = Wheels[i] = Part("ChassisWheel" + (i + 1), at, 25f, axle);
+            Rigidbody wheel = Wheels[i] = Part("ChassisWheel" + (i + 1), at, 25f);
             wheel.gameObject.AddComponent<MeshCollider>().sharedMesh = WheelMesh();
             var fixedJoint = wheel.gameObject.AddComponent<FixedJoint>(); fixedJoint.connectedBody = axle;
             fixedJoint.breakForce = fixedJoint.breakTorque = BreakForce;
@@ -81,7 +81,7 @@ public sealed class ArticulatedChassis : MonoBehaviour
         foreach (Rigidbody p in parts) p.isKinematic = !owner;
     }
 
-    private Rigidbody Part(string partName, Vector3 local, float mass, Rigidbody to)
+    private Rigidbody Part(string partName, Vector3 local, float mass)
     {
         var go = new GameObject(partName) { layer = gameObject.layer };
         go.transform.SetParent(transform, false); go.transform.localPosition = local;

@@ -363,7 +363,7 @@ namespace HaldorWagonMod
                     ExpeditionUse coverToggle = ExpeditionUse.Make(wagon, "RearRollCoverToggle", V(Layout.rollCenter), V(Layout.rollSize) + new Vector3(0.04f, 0.08f, 0.08f), ExpeditionUse.Action.Cover);
                     coverToggle.transform.SetParent(roll, false);
                     customization.CoverControl = coverToggle.transform;
-                    coverToggle.gameObject.AddComponent<NomadBump>().Motion = roll.GetComponentInParent<NomadMotion>();
+                    coverToggle.gameObject.AddComponent<NomadBump>().Motion = roll.GetComponentInParent<NomadMotion>(true);
                 }
             }
 

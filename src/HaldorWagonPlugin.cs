@@ -61,7 +61,10 @@ public sealed class HaldorWagonPlugin : BaseUnityPlugin
 
 	private static GameObject Build(GameObject cart, string prefabName, string title, bool nomad)
 	{
+		// Built as an inactive root (the builders read transform.root), then kept under the inactive holder.
 		GameObject wagon = Object.Instantiate(cart, prefabHolder.transform);
+		wagon.SetActive(false);
+		wagon.transform.SetParent(null, false);
 		wagon.name = prefabName;
 		Vagon vagon = wagon.GetComponent<Vagon>();
 		Container container = wagon.GetComponentInChildren<Container>(true);
@@ -93,6 +96,8 @@ public sealed class HaldorWagonPlugin : BaseUnityPlugin
 			Step(title, "Nomad cabin", () => ExpeditionStructure.Build(wagon, cart, container));
 			Step(title, "Nomad storage", () => NomadStorage.Prepare(vagon, container));
 		}
+		wagon.transform.SetParent(prefabHolder.transform, false);
+		wagon.SetActive(true);
 		Log.LogInfo($"Built {title} ({prefabName}).");
 		return wagon;
 	}

@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace HaldorWagonMod
 {
@@ -13,8 +12,6 @@ namespace HaldorWagonMod
 
         internal static void Add(GameObject wagonRoot, Renderer tarp)
         {
-            // Without a graphics device nothing is drawn, so the canvas stays as it is.
-            if (SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null) return;
             if (!Dress(tarp, wagonRoot.name)) tarp.gameObject.AddComponent<WagonTarpTexture>();
         }
 

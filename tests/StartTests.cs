@@ -14,7 +14,7 @@ public sealed class StartTests : HostTest
 		Assert.True(Logged("Patch applied: HaldorWagonMod.LoxWagonController+PersistHitchTarget"));
 		Assert.True(Logged("Built Lox Wagon (LoxWagon)."));
 		Assert.True(Logged("Nomad cabin and interactions initialized."));
-		Assert.False(Log.Any(l => l.StartsWith("Warning") && l.Contains("failed")));
+		Assert.DoesNotContain(Log, l => l.StartsWith("Warning") && l.Contains("failed"));
 		PieceTable hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
 		Assert.Contains(ZNetScene.instance.GetPrefab(HaldorWagonPlugin.FreightPrefab), hammer.m_pieces);
 		Assert.Contains(ZNetScene.instance.GetPrefab(HaldorWagonPlugin.NomadPrefab), hammer.m_pieces);
@@ -31,5 +31,17 @@ public sealed class StartTests : HostTest
 		Assert.Null(Host.Wagon.transform.Find("CargoAccess1"));
 		Assert.NotNull(Host.Wagon.GetComponent<ExpeditionCamp>());
 		Assert.Contains("LoxWagonNomad", Do("parts TravelBedAccess"));
+	}
+
+	[Fact]
+	public void BuilderThatThrowsIsLoggedAndTheRestStands()
+	{
+		Host.Start("Vendor_BlackForest");
+		Assert.True(Logged("Lox Wagon: wagon model failed, the rest stands"));
+		Assert.True(Logged("Lox Wagon: wheels failed, the rest stands"));
+		Assert.True(Logged("Built Nomad Wagon (LoxWagonNomad)."));
+		Do("place freight 0 0 0");
+		Assert.NotNull(Host.Wagon.GetComponent<LoxWagonController>());
+		Assert.NotNull(Host.Wagon.transform.Find("CargoAccess-1"));
 	}
 }

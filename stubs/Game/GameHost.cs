@@ -6,7 +6,15 @@ using SoftReferenceableAssets;
 
 public static class GameHost
 {
-    public static float WaterLevel = -10000f, GroundHeight;
+    public static float WaterLevel = -10000f;
+    private static float groundHeight;
+    private static GameObject ground;
+    // The flat static ground: a wide box whose top is at GroundHeight.
+    public static float GroundHeight
+    {
+        get => groundHeight;
+        set { groundHeight = value; if (ground != null) ground.transform.position = new Vector3(0f, value - 0.5f, 0f); }
+    }
     public static Heightmap.Biome Biome = Heightmap.Biome.Meadows;
     public static List<GameObject> Prefabs = new();
     public static GameObject Main;
@@ -19,6 +27,9 @@ public static class GameHost
         ZNetScene.s_views.Clear();
         Runtime.Clear();
         Main = new GameObject("_GameMain");
+        ground = new GameObject("_Ground");
+        ground.AddComponent<BoxCollider>().size = new Vector3(4000f, 1f, 4000f);
+        GroundHeight = 0f;
         Main.AddComponent<ZNet>();
         Main.AddComponent<MessageHud>();
         Main.AddComponent<InventoryGui>();

@@ -11,7 +11,7 @@ public static partial class GamePrefabs
         var go = Piece("Cart", "$tool_cart", out var m, ("Wood", 20), ("IronNails", 10));
         go.AddComponent<Rigidbody>().mass = 20f;
         var c = go.AddComponent<Container>();
-        c.m_name = "$tool_cart"; c.m_width = 6; c.m_height = 3;
+        c.m_name = "$tool_cart"; c.m_width = 8; c.m_height = 4;
         // The hitch rope is drawn by a LineRenderer on the cart itself.
         var line = go.AddComponent<LineRenderer>();
         line.sharedMaterial = M("rope"); line.startWidth = line.endWidth = .04f; line.enabled = false;

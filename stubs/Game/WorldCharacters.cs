@@ -28,7 +28,7 @@ public class Character : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
-        m_seman = new SEMan(this);
+        m_seman = new SEMan();
         if (float.IsNaN(m_hp)) m_hp = m_health;
         s_characters.Add(this);
     }
@@ -278,9 +278,6 @@ public class SEMan
     public static readonly int s_statusEffectWet = StringExtensionMethods.GetStableHashCode("Wet");
     public static readonly int s_statusEffectRested = StringExtensionMethods.GetStableHashCode("Rested");
     private readonly List<StatusEffect> m_effects = new();
-    private readonly Character m_character;
-
-    public SEMan(Character character) => m_character = character;
 
     public bool HaveStatusEffect(int nameHash) => m_effects.Any(e => e.NameHash() == nameHash);
     public bool HaveStatusEffect(string name) => m_effects.Any(e => e.m_name == name);

@@ -1,4 +1,4 @@
-// Stand-in for the game's environment: EnvMan (time of day), Cover (shelter raycasts), Heightmap biomes, Floating water level.
+// Stand-in for the game's environment: EnvMan (time of day), Cover (shelter raycasts), Heightmap biomes, Floating water level, Skills.SkillType.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -18,7 +18,6 @@ public class EnvMan : MonoBehaviour
     public float GetDayFraction() => m_dayFraction;
     public bool IsNight() => m_dayFraction < 0.25f || m_dayFraction > 0.75f;
     public bool IsAfternoon() => m_dayFraction >= 0.5f && m_dayFraction <= 0.75f;
-    public bool IsFreezing() => Player.m_localPlayer != null && (Heightmap.FindBiome(Player.m_localPlayer.transform.position) & (Heightmap.Biome.Mountain | Heightmap.Biome.DeepNorth)) != 0;
     public static bool CanSleep() => instance != null && (instance.IsAfternoon() || instance.IsNight());
 }
 
@@ -62,5 +61,5 @@ public class Floating : MonoBehaviour
 
 public class Skills
 {
-    public enum SkillType { None = 0, Swords = 1, Crafting = 107 }
+    public enum SkillType { None = 0, Crafting = 107 }
 }

@@ -11,7 +11,8 @@ public class Rigidbody : Component
     public float mass { get; set; } = 1f;
     public bool isKinematic { get; set; }
     private Vector3? com, inertia;
-    private Vector3 v, w, force, torque;
+    // dv and dw: velocity changes from forces, applied at the next simulate step as the engine does.
+    private Vector3 v, w, dv, dw, force, torque;
     // Forces applied between the last two simulate steps, as force (N) and torque, whatever their ForceMode.
     public Vector3 StubLastForce, StubLastTorque;
 
@@ -63,10 +64,10 @@ public class Rigidbody : Component
         float dt = Time.fixedDeltaTime, m = Mathf.Max(mass, 1e-7f);
         switch (mode)
         {
-            case ForceMode.Force: v += f / m * dt; force += f; break;
-            case ForceMode.Acceleration: v += f * dt; force += f * m; break;
-            case ForceMode.Impulse: v += f / m; force += f / dt; break;
-            default: v += f; force += f * m / dt; break;
+            case ForceMode.Force: dv += f / m * dt; force += f; break;
+            case ForceMode.Acceleration: dv += f * dt; force += f * m; break;
+            case ForceMode.Impulse: dv += f / m; force += f / dt; break;
+            default: dv += f; force += f * m / dt; break;
         }
     }
     public void AddTorque(Vector3 t, ForceMode mode = ForceMode.Force)
@@ -81,10 +82,10 @@ public class Rigidbody : Component
         }
         switch (mode)
         {
-            case ForceMode.Force: w += Solve(t) * dt; break;
-            case ForceMode.Acceleration: w += t * dt; break;
-            case ForceMode.Impulse: w += Solve(t); break;
-            default: w += t; break;
+            case ForceMode.Force: dw += Solve(t) * dt; break;
+            case ForceMode.Acceleration: dw += t * dt; break;
+            case ForceMode.Impulse: dw += Solve(t); break;
+            default: dw += t; break;
         }
         torque += mode is ForceMode.Impulse or ForceMode.VelocityChange ? t / dt : t;
     }
@@ -101,6 +102,7 @@ public class Rigidbody : Component
     internal void Step(float dt)
     {
         StubLastForce = force; StubLastTorque = torque; force = torque = Vector3.zero;
+        v += dv; w += dw; dv = dw = Vector3.zero;
         if (isKinematic || !gameObject.activeInHierarchy || Nested) return;
         float turn = w.magnitude * dt * Mathf.Rad2Deg;
         if (turn > 0f)

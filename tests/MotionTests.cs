@@ -1,0 +1,154 @@
+using System;
+using System.Linq;
+using HaldorWagonMod;
+using UnityEngine;
+using UnityEngine.Rendering;
+using Xunit;
+
+namespace Tests;
+
+// Jobs 5 (Nomad), 17, 18, 19: cargo stages and herbs, snow, per-frame motion, native materials.
+public sealed class MotionTests : HostTest
+{
+	private Transform Part(string path) => path.Contains('/') ? Host.Wagon.transform.Find(path) : Host.Wagon.GetComponentsInChildren<Transform>(true).First(t => t.name == path);
+	private bool[] Herbs() => Host.Wagon.GetComponent<NomadCargoVisuals>().Herbs.Select(h => h.activeSelf).ToArray();
+	private float Pitch(string part) => Mathf.DeltaAngle(0f, Part(part).localEulerAngles.x);
+	private Vector3[] World(string part) { Transform t = Part(part); return t.GetComponent<MeshFilter>().sharedMesh.vertices.Select(t.TransformPoint).ToArray(); }
+
+	[Fact]
+	public void NomadCargoStagesAndHerbsFollowOccupiedSlots()
+	{
+		Assert.Contains("nomad stages: NomadCargo_0\n", Do("place nomad 0 0 0", "put Tankard 1", "run 0.3", "state").Replace("\r", ""));
+		Assert.Contains("nomad stages: NomadCargo_0, NomadCargo_1, NomadCargo_2\n", Do("put Tankard 4", "run 0.3", "state").Replace("\r", ""));
+		Assert.Contains(false, Herbs());
+		Assert.Contains(true, Herbs());
+		string full = Do("put Tankard 19", "run 0.3", "state");
+		Assert.Contains("slots=24", full);
+		Assert.Contains("NomadCargo_9, NomadCargo_10, NomadCargo_11", full);
+		Assert.All(Herbs(), Assert.True);
+		Assert.Contains("nomad stages: NomadCargo_0, NomadCargo_1\n", Do("take Tankard 21", "run 0.3", "state").Replace("\r", ""));
+		Assert.All(Herbs(), Assert.False);
+		Assert.True(Logged("Nomad cargo visibility: 3 occupied slots"));
+	}
+
+	[Fact]
+	public void StagesCountStacksNotQuantities()
+	{
+		string output = Do("place nomad 0 0 0", "put Wood 100", "run 0.3", "state").Replace("\r", "");
+		Assert.Contains("slots=2", output);
+		Assert.Contains("nomad stages: NomadCargo_0\n", output);
+	}
+
+	[Fact]
+	public void SnowLiesOnExposedSurfacesInColdBiomesAndShelteredOnesStayDryUnderTheCover()
+	{
+		string dry = Do("place nomad 0 0 0", "run 0.5", "snow"); Assert.True(dry.Contains("snow exposed=0 dry=135 canopy=hidden"), dry + string.Join(",", Host.Wagon.GetComponentsInChildren<MeshRenderer>(true).Where(r => !r.sharedMaterials.Any(m => m != null && m.name.EndsWith("_NomadSheltered"))).Select(r => r.name + ":" + string.Join("+", r.sharedMaterials.Select(m => m?.name)))));
+		Assert.Contains("snow exposed=36 dry=99 canopy=shown", Do("biome Mountain", "run 0.5", "snow"));
+		MeshRenderer roof = Part("NomadExposed_RoofHide").GetComponent<MeshRenderer>(), floor = Part("CabinFloorBoards0").GetComponent<MeshRenderer>();
+		Assert.EndsWith("_NomadExposed", roof.sharedMaterial.name);
+		Assert.EndsWith("_NomadSheltered", floor.sharedMaterial.name);
+		Assert.Same(Part("CabinFrame").GetComponent<MeshRenderer>().sharedMaterial, Part("WorkbenchLegs").GetComponent<MeshRenderer>().sharedMaterial);
+		string open = Do("near RearRollCoverToggle", "use RearRollCoverToggle", "biome DeepNorth", "run 0.5", "state", "snow");
+		Assert.Contains("cover=False", open);
+		Assert.Contains("snow exposed=135 dry=0 canopy=hidden", open);
+		Assert.EndsWith("_NomadExposed", floor.sharedMaterial.name);
+		Assert.Contains("snow exposed=0 dry=135 canopy=hidden", Do("biome Meadows", "run 0.5", "snow"));
+	}
+
+	private Vector3[] InRoot(string part) { Transform t = Part(part), root = Part("ExpeditionLivingSpace"); return t.GetComponent<MeshFilter>().sharedMesh.vertices.Select(v => root.InverseTransformPoint(t.TransformPoint(v))).ToArray(); }
+	private static int Moved(Vector3[] a, Vector3[] b) => a.Zip(b, (x, y) => (x - y).sqrMagnitude > 1e-6f).Count(m => m);
+
+	[Fact]
+	public void MovingWagonSpinsWheelsSwingsHangingPartsAndDrawsTiesAlong()
+	{
+		Do("place nomad 0 0 0", "put Tankard 24", "near BannerSelector", "use BannerSelector", "run 0.5");
+		string herb = "SpiceRackOriginalAssembly0", tie = "SpareWheelLashing", sling = "RollSling0", banner = "piece_banner01";
+		Vector3[] herbRest = InRoot(herb), tieRest = InRoot(tie), slingRest = InRoot(sling), bannerRest = Part(banner).GetComponent<MeshFilter>().sharedMesh.vertices;
+		float[] herbTop = Part(herb).GetComponent<MeshFilter>().sharedMesh.vertices.Select(v => v.y).ToArray();
+		string output = Do("velocity 0 0 4", "run 0.3", "pose ChassisWheel1/VisualWheel1");
+		// 1.2 m of travel at the root's unit scale is 1.2 rad.
+		Assert.Contains("VisualWheel1 rotation=(68.75, 0.00, 0.00)", output);
+		foreach (string pivot in new[] { "RearLanternSwingPivot", "DanglingRearHideRollPivot", "SpareWheelMotionPivot", "NativeSpiceHanging0", "CargoMotion4Pivot" })
+			Assert.True(Pitch(pivot) > 1f, pivot + " " + Pitch(pivot));
+		Vector3[] herbNow = InRoot(herb);
+		Assert.True(Moved(herbRest, herbNow) > 0);
+		Assert.All(Enumerable.Range(0, herbTop.Length).Where(i => herbTop[i] > -0.025f), i => Assert.True((herbNow[i] - herbRest[i]).magnitude < 1e-3f));
+		Vector3[] tieNow = InRoot(tie), slingNow = InRoot(sling);
+		Assert.InRange(Moved(tieRest, tieNow), 1, tieNow.Length - 1);
+		Assert.InRange(Moved(slingRest, slingNow), 1, slingNow.Length - 1);
+		Assert.True(Moved(bannerRest, Part(banner).GetComponent<MeshFilter>().sharedMesh.vertices) > 0);
+		Assert.Contains(Host.Wagon.GetComponentsInChildren<NomadCargoTie>(), t => t.FixedHitch);
+	}
+
+	[Fact]
+	public void BrushingTheRollOrTheRearLanternBumpsIt()
+	{
+		// The player stands in the roll's trigger without moving, then walks at 0.3 m/s (below the stay threshold).
+		Do("place nomad 0 0 0", "run 0.5", "player 0 3.34 3.46", "run 0.1", "player 0 3.34 3.46 0 0 -0.3", "run 0.1");
+		Assert.Equal(0f, Pitch("DanglingRearHideRollPivot"), 3);
+		Do("player 0 3.34 20 0 0 0", "run 0.3", "player 0 3.34 3.46 0 0 -0.3", "run 0.1");
+		Assert.True(Pitch("DanglingRearHideRollPivot") > 0.2f);
+		Do("player 1.08 3 3.34 -1 0 0", "run 0.1");
+		Assert.True(Mathf.DeltaAngle(0f, Part("RearLanternSwingPivot").localEulerAngles.z) < -0.5f);
+	}
+
+	[Fact]
+	public void TeleportsNeitherSpinWheelsNorSwingAndSwingsStopAtTheirLimits()
+	{
+		Do("place nomad 0 0 0", "velocity 0 0 4", "run 0.3", "velocity 0 0 0");
+		Quaternion wheel = Part("ChassisWheel1/VisualWheel1").localRotation;
+		Assert.True(Pitch("DanglingRearHideRollPivot") > 1f);
+		Do("move 0 0 30", "run 0.05");
+		Assert.Equal(wheel, Part("ChassisWheel1/VisualWheel1").localRotation);
+		Assert.Equal(0f, Pitch("DanglingRearHideRollPivot"), 3);
+		NomadMotion roll = Part("DanglingRearHideRollPivot").GetComponent<NomadMotion>();
+		ExpeditionLanternSwing lantern = Part("RearLanternSwingPivot").GetComponent<ExpeditionLanternSwing>();
+		float most = 0f, mostLantern = 0f;
+		for (int i = 0; i < 40; i++)
+		{
+			roll.Bump(new Vector2(500f, 0f)); lantern.Bump(new Vector2(500f, 0f)); Do("run 0.02");
+			most = Mathf.Max(most, Mathf.Abs(Pitch("DanglingRearHideRollPivot"))); mostLantern = Mathf.Max(mostLantern, Mathf.Abs(Pitch("RearLanternSwingPivot")));
+		}
+		Assert.InRange(most, 18f, 18f * 1.3f + 0.01f);
+		Assert.InRange(mostLantern, 20f, 27.01f);
+	}
+
+	[Fact]
+	public void TippedBannerHangsAlongGravity()
+	{
+		Do("place nomad 0 0 0", "near BannerSelector", "use BannerSelector", "run 0.5");
+		Mesh cloth = Part("piece_banner01").GetComponent<MeshFilter>().sharedMesh;
+		float before = cloth.bounds.size.z;
+		Do("tip 25", "run 3");
+		Assert.True(cloth.bounds.size.z > before + 0.2f, before + " " + cloth.bounds.size.z);
+	}
+}
+
+public sealed class MotionRuleTests
+{
+	[Theory]
+	[InlineData(0, 0, false)]
+	[InlineData(0, 1, true)]
+	[InlineData(9, 21, true)]
+	[InlineData(10, 21, false)]
+	[InlineData(11, 24, true)]
+	[InlineData(12, 99, false)]
+	[InlineData(-1, 5, false)]
+	[InlineData(0, -3, false)]
+	public void StageVisibilityTable(int stage, int occupied, bool visible) => Assert.Equal(visible, NomadCargoProgression.Visible(stage, occupied));
+
+	[Theory]
+	[InlineData(Heightmap.Biome.Mountain, true)]
+	[InlineData(Heightmap.Biome.DeepNorth, true)]
+	[InlineData(Heightmap.Biome.Mountain | Heightmap.Biome.Meadows, true)]
+	[InlineData(Heightmap.Biome.Meadows, false)]
+	[InlineData(Heightmap.Biome.AshLands, false)]
+	public void ColdBiomes(Heightmap.Biome biome, bool cold) => Assert.Equal(cold, NomadWeather.SnowBiome(biome));
+
+	[Theory]
+	[InlineData(false, false, false, false)]
+	[InlineData(true, true, true, false)]
+	[InlineData(true, true, false, true)]
+	[InlineData(true, false, true, true)]
+	public void SnowNeedsColdAndExposure(bool cold, bool covered, bool sheltered, bool snow) => Assert.Equal(snow, NomadWeather.SnowAllowed(cold, covered, sheltered));
+}
