@@ -103,6 +103,26 @@ public sealed class HitchTests : HostTest
 	}
 
 	[Fact]
+	public void LoxAndWagonIgnoreEachOtherOnlyWhileHitched()
+	{
+		Do("place freight 0 0 0", "lox tamed 0 0 -6.8");
+		Collider lox = Host.Lox.GetComponent<Collider>(), body = Host.Wagon.GetComponentsInChildren<Collider>().First(c => !c.isTrigger && c.enabled);
+		Physics.IgnoreCollision(body, lox, false);
+		Do("use", "run 0.1");
+		Assert.True(Physics.GetIgnoreCollision(body, lox));
+		Do("use", "run 0.1");
+		Assert.False(Physics.GetIgnoreCollision(body, lox));
+	}
+
+	[Fact]
+	public void MassChangesFromTheCargoAreReportedOnce()
+	{
+		Do("place freight 0 0 0", "put Wood 10", "run 1.1", "run 1.1");
+		Assert.Equal(new[] { "totalMass=20", "totalMass=25" }, Log.Where(l => l.Contains("Wagon mass")).Select(l => l.Substring(l.IndexOf("totalMass="))));
+		Assert.Equal(25f, Host.Wagon.GetComponent<Rigidbody>().mass);
+	}
+
+	[Fact]
 	public void HumanPullingUsesTheGamesPullingWithTraceAndCleanup()
 	{
 		Restart("AllowHumanPulling = true");
