@@ -1,6 +1,7 @@
 using System.Linq;
 using HaldorWagonMod;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using Xunit;
 
 namespace Tests;
@@ -43,5 +44,14 @@ public sealed class StartTests : HostTest
 		Do("place freight 0 0 0");
 		Assert.NotNull(Host.Wagon.GetComponent<LoxWagonController>());
 		Assert.NotNull(Host.Wagon.transform.Find("CargoAccess-1"));
+	}
+
+	[Fact]
+	public void PluginGoingAwayReleasesTheBorrowedCamp()
+	{
+		ZoneSystem.ZoneLocation camp = ZoneSystem.instance.m_locations.Find(l => l.m_prefabName == "Hildir_camp");
+		Assert.True(camp.m_prefab.IsLoaded);
+		Object.DestroyImmediate(BepInEx.Bootstrap.Chainloader.Plugins[^1].gameObject);
+		Assert.False(camp.m_prefab.IsLoaded);
 	}
 }
