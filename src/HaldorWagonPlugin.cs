@@ -48,11 +48,11 @@ public sealed class HaldorWagonPlugin : BaseUnityPlugin
 			GameObject cart = __instance.GetPrefab("Cart");
 			if (cart == null) { Log.LogWarning("Cart prefab not found; no wagons built."); return; }
 			if (prefabHolder == null) { prefabHolder = new GameObject("HaldorWagonPrefabs"); prefabHolder.SetActive(false); Object.DontDestroyOnLoad(prefabHolder); }
+			ItemDrop hammer = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("Hammer")?.GetComponent<ItemDrop>() : null;
 			foreach (GameObject wagon in new[] { Build(cart, FreightPrefab, "Lox Wagon", false), Build(cart, NomadPrefab, "Nomad Wagon", true) })
 			{
 				__instance.m_prefabs.Add(wagon);
 				__instance.m_namedPrefabs[wagon.name.GetStableHashCode()] = wagon;
-				ItemDrop hammer = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("Hammer")?.GetComponent<ItemDrop>() : null;
 				if (hammer != null && hammer.m_itemData.m_shared.m_buildPieces != null) hammer.m_itemData.m_shared.m_buildPieces.m_pieces.Add(wagon);
 				else Log.LogWarning("Hammer piece table not found; " + wagon.name + " is not buildable.");
 			}

@@ -13,8 +13,8 @@ namespace BepInEx
 	[AttributeUsage(AttributeTargets.Class)]
 	public sealed class BepInPlugin : Attribute
 	{
-		public string GUID { get; } public string Name { get; } public string Version { get; }
-		public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+		public string GUID { get; } public string Name { get; }
+		public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; }
 	}
 
 	public static class Paths
@@ -30,7 +30,7 @@ namespace BepInEx
 		{
 			BepInPlugin info = GetType().GetCustomAttribute<BepInPlugin>() ?? throw new InvalidOperationException(GetType() + " has no BepInPlugin attribute");
 			Logger = new ManualLogSource(info.Name);
-			Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), true);
+			Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"));
 		}
 	}
 }
@@ -56,22 +56,17 @@ namespace BepInEx.Configuration
 {
 	public sealed class ConfigEntry<T>
 	{
-		private readonly ConfigFile file; private T value;
-		public string Section { get; } public string Key { get; } public string Description { get; } public T DefaultValue { get; }
-		internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description, T value)
-		{ this.file = file; Section = section; Key = key; DefaultValue = defaultValue; Description = description; this.value = value; }
-		public T Value { get => value; set { this.value = value; file.Save(); } }
-		internal string Text => value is bool b ? (b ? "true" : "false") : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+		internal ConfigEntry(T value) { Value = value; }
+		public T Value { get; }
 	}
 
 	// Reads "[Section]" and "Key = value" lines from the plug-in's .cfg file and writes every bound entry back.
 	public sealed class ConfigFile
 	{
 		private readonly Dictionary<(string, string), string> read = new();
-		private readonly List<(string Section, string Key, string Description, Func<string> Text)> entries = new();
+		private readonly List<(string Section, string Key, string Description, string Text)> entries = new();
 		public string ConfigFilePath { get; }
-		public bool SaveOnConfigSet { get; set; } = true;
-		public ConfigFile(string path, bool saveOnInit)
+		public ConfigFile(string path)
 		{
 			ConfigFilePath = path;
 			if (!File.Exists(path)) return;
@@ -90,20 +85,18 @@ namespace BepInEx.Configuration
 			T value = defaultValue;
 			if (read.TryGetValue((section, key), out string text))
 				try { value = (T)Convert.ChangeType(text, typeof(T), System.Globalization.CultureInfo.InvariantCulture); } catch (FormatException) { }
-			ConfigEntry<T> entry = new ConfigEntry<T>(this, section, key, defaultValue, description, value);
-			entries.Add((section, key, description, () => entry.Text));
+			entries.Add((section, key, description, value is bool b ? (b ? "true" : "false") : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)));
 			Save();
-			return entry;
+			return new ConfigEntry<T>(value);
 		}
 		public void Save()
 		{
-			if (!SaveOnConfigSet) return;
 			Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
 			List<string> lines = new();
 			foreach (var group in entries.GroupBy(e => e.Section))
 			{
 				lines.Add("[" + group.Key + "]"); lines.Add("");
-				foreach (var e in group) { lines.Add("## " + e.Description); lines.Add(e.Key + " = " + e.Text()); lines.Add(""); }
+				foreach (var e in group) { lines.Add("## " + e.Description); lines.Add(e.Key + " = " + e.Text); lines.Add(""); }
 			}
 			File.WriteAllLines(ConfigFilePath, lines);
 		}
@@ -112,7 +105,7 @@ namespace BepInEx.Configuration
 
 namespace BepInEx.Logging
 {
-	public enum LogLevel { Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
+	public enum LogLevel { Error = 2, Warning = 4, Info = 16, Debug = 32 }
 
 	public sealed class ManualLogSource
 	{
@@ -129,7 +122,6 @@ namespace BepInEx.Logging
 		}
 		public void LogDebug(object data) => Log(LogLevel.Debug, data);
 		public void LogInfo(object data) => Log(LogLevel.Info, data);
-		public void LogMessage(object data) => Log(LogLevel.Message, data);
 		public void LogWarning(object data) => Log(LogLevel.Warning, data);
 		public void LogError(object data) => Log(LogLevel.Error, data);
 	}

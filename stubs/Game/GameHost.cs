@@ -17,42 +17,33 @@ public static class GameHost
     }
     public static Heightmap.Biome Biome = Heightmap.Biome.Meadows;
     public static List<GameObject> Prefabs = new();
-    public static GameObject Main;
 
     public static void Start()
     {
         StubEngine.Reset();
-        WaterLevel = -10000f; GroundHeight = 0f; Biome = Heightmap.Biome.Meadows;
+        WaterLevel = -10000f; Biome = Heightmap.Biome.Meadows;
         ZNetView.m_forceDisableInit = false;
         ZNetScene.s_views.Clear();
         Runtime.Clear();
-        Main = new GameObject("_GameMain");
+        var main = new GameObject("_GameMain");
         ground = new GameObject("_Ground");
         ground.AddComponent<BoxCollider>().size = new Vector3(4000f, 1f, 4000f);
         GroundHeight = 0f;
-        Main.AddComponent<ZNet>();
-        Main.AddComponent<MessageHud>();
-        Main.AddComponent<InventoryGui>();
+        main.AddComponent<InventoryGui>();
         Prefabs = GamePrefabs.Create();
-        Main.AddComponent<ObjectDB>().m_items.AddRange(Prefabs.Where(p => p.GetComponent<ItemDrop>() != null));
-        Main.AddComponent<EnvMan>();
-        Main.AddComponent<ZoneSystem>().m_locations.AddRange(GamePrefabs.Locations);
-        var prefab = Prefabs.FirstOrDefault(p => p.name == "Player");
-        GameObject go;
-        if (prefab != null) go = Object.Instantiate(prefab, Vector3.zero, Quaternion.identity);
-        else { go = new GameObject("Player"); go.AddComponent<Rigidbody>(); go.AddComponent<ZNetView>(); go.AddComponent<Player>(); }
-        Player.m_localPlayer = go.GetComponent<Player>();
+        main.AddComponent<ObjectDB>().m_items.AddRange(Prefabs.Where(p => p.GetComponent<ItemDrop>() != null));
+        main.AddComponent<EnvMan>();
+        main.AddComponent<ZoneSystem>().m_locations.AddRange(GamePrefabs.Locations);
+        Player.m_localPlayer = Object.Instantiate(Prefabs.First(p => p.name == "Player"), Vector3.zero, Quaternion.identity).GetComponent<Player>();
     }
 
     // The scene object is built inactive so its prefab list is in place when Awake runs.
-    public static ZNetScene WakeScene()
+    public static void WakeScene()
     {
         var go = new GameObject("_ZNetScene");
         go.SetActive(false);
-        var scene = go.AddComponent<ZNetScene>();
-        scene.m_prefabs.AddRange(Prefabs);
+        go.AddComponent<ZNetScene>().m_prefabs.AddRange(Prefabs);
         go.SetActive(true);
-        return scene;
     }
 
     public static GameObject Place(string prefab, Vector3 pos, Quaternion rot)

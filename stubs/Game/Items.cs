@@ -5,14 +5,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-[Serializable]
-public struct Vector2i
-{
-    public int x, y;
-    public Vector2i(int x, int y) { this.x = x; this.y = y; }
-    public override string ToString() => $"({x}, {y})";
-}
-
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new();
@@ -27,24 +19,17 @@ public class ItemDrop : MonoBehaviour
     {
         public SharedData m_shared = new();
         public int m_stack = 1;
-        public int m_quality = 1;
-        public Vector2i m_gridPos;
         public GameObject m_dropPrefab;
-        public ItemData Clone() { var c = (ItemData)MemberwiseClone(); return c; }
+        public ItemData Clone() => (ItemData)MemberwiseClone();
         public float GetWeight() => m_shared.m_weight * m_stack;
     }
-
-    public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Torch, Trophy, Misc, Tool, Fish }
 
     [Serializable]
     public class SharedData
     {
         public string m_name = "";
-        public string m_description = "";
-        public ItemType m_itemType = ItemType.Material;
         public int m_maxStackSize = 1;
         public float m_weight = 1f;
-        public int m_value;
         public PieceTable m_buildPieces;
     }
 }
@@ -56,38 +41,21 @@ public class ObjectDB : MonoBehaviour
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i != null && i.name == name);
-    public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(i => i != null && i.name.GetStableHashCode() == hash);
 }
 
 public class Inventory
 {
-    public Action m_onChanged;
-    string m_name;
-    int m_width, m_height;
+    readonly int m_slots;
     readonly List<ItemDrop.ItemData> m_inventory = new();
 
-    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_width = w; m_height = h; }
-    public string GetName() => m_name;
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
+    public Inventory(int w, int h) { m_slots = w * h; }
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
-    public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
-    public float SlotsUsedPercentage() => m_width * m_height == 0 ? 0f : (float)m_inventory.Count / (m_width * m_height) * 100f;
+    public float SlotsUsedPercentage() => m_slots == 0 ? 0f : (float)m_inventory.Count / m_slots * 100f;
     public float GetTotalWeight() => m_inventory.Sum(i => i.GetWeight());
-    public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
 
     static bool Is(ItemDrop.ItemData i, string name) => i.m_shared.m_name == name || i.m_dropPrefab != null && i.m_dropPrefab.name == name;
     public int CountItems(string name) => m_inventory.Where(i => Is(i, name)).Sum(i => i.m_stack);
-
-    Vector2i? FreeSlot()
-    {
-        for (int y = 0; y < m_height; y++)
-            for (int x = 0; x < m_width; x++)
-                if (GetItemAt(x, y) == null) return new Vector2i(x, y);
-        return null;
-    }
 
     // Tops up matching stacks, then fills free slots; false when not all of it fitted.
     public bool AddItem(GameObject prefab, int amount)
@@ -100,27 +68,18 @@ public class Inventory
             int n = Math.Min(amount, shared.m_maxStackSize - i.m_stack);
             if (n > 0) { i.m_stack += n; amount -= n; }
         }
-        while (amount > 0 && FreeSlot() is Vector2i slot)
+        while (amount > 0 && m_inventory.Count < m_slots)
         {
             var item = drop.m_itemData.Clone();
             item.m_stack = Math.Min(amount, Math.Max(1, shared.m_maxStackSize));
-            item.m_gridPos = slot;
             item.m_dropPrefab = prefab;
             m_inventory.Add(item);
             amount -= item.m_stack;
         }
-        Changed();
         return amount == 0;
     }
 
     public bool AddItem(string name, int amount) => ObjectDB.instance != null && AddItem(ObjectDB.instance.GetItemPrefab(name), amount);
-
-    public bool RemoveItem(ItemDrop.ItemData item)
-    {
-        if (!m_inventory.Remove(item)) return false;
-        Changed();
-        return true;
-    }
 
     public bool RemoveItem(string name, int amount)
     {
@@ -132,34 +91,13 @@ public class Inventory
             if (i.m_stack == 0) m_inventory.Remove(i);
             if (amount == 0) break;
         }
-        Changed();
         return true;
     }
-
-    public void RemoveAll() { m_inventory.Clear(); Changed(); }
-    public void Changed() => m_onChanged?.Invoke();
 }
 
+// Effects are only handed from a native piece to the wagon's copy; none play here.
 [Serializable]
-public class EffectList
-{
-    [Serializable]
-    public class EffectData { public GameObject m_prefab; public bool m_enabled = true; public bool m_attach; }
-    public EffectData[] m_effectPrefabs = new EffectData[0];
-
-    public GameObject[] Create(Vector3 pos, Quaternion rot, Transform parent = null, float scale = 1f)
-    {
-        var made = new List<GameObject>();
-        foreach (var e in m_effectPrefabs)
-        {
-            if (e == null || !e.m_enabled || e.m_prefab == null) continue;
-            var go = UnityEngine.Object.Instantiate(e.m_prefab, pos, rot);
-            if (e.m_attach && parent != null) go.transform.SetParent(parent, true);
-            made.Add(go);
-        }
-        return made.ToArray();
-    }
-}
+public class EffectList { }
 
 public class Container : MonoBehaviour, Hoverable, Interactable
 {
@@ -174,7 +112,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     void Awake()
     {
         m_nview = GetComponentInParent<ZNetView>();
-        m_inventory = new Inventory(m_name, null, m_width, m_height);
+        m_inventory = new Inventory(m_width, m_height);
         UpdateUseVisual();
     }
 
@@ -187,7 +125,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_inUse = inUse;
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse);
         UpdateUseVisual();
-        (inUse ? m_openEffects : m_closeEffects)?.Create(transform.position, transform.rotation);
     }
 
     void UpdateUseVisual()
@@ -220,8 +157,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         InventoryGui.instance.Show(this);
         return true;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 public class InventoryGui : MonoBehaviour
@@ -233,10 +168,8 @@ public class InventoryGui : MonoBehaviour
 
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }
-    public static bool IsVisible() => instance != null && instance.m_visible;
     public bool IsContainerOpen() => m_currentContainer != null;
     public bool IsContainerOpen(Container c) => c != null && m_currentContainer == c;
-    public Container GetCurrentContainer() => m_currentContainer;
 
     public void Show(Container container)
     {

@@ -24,7 +24,7 @@ public static partial class GamePrefabs
         Creatures();
         var table = Obj("_HammerPieceTable", s_holder).AddComponent<PieceTable>();
         foreach (var p in s_list) if (p.GetComponent<Piece>() != null) table.m_pieces.Add(p);
-        Item("Hammer", "$item_hammer", ItemDrop.ItemType.Tool, 1, M("wood"), new Vector3(.1f, .5f, .2f)).GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
+        Item("Hammer", "$item_hammer", 1, M("wood"), new Vector3(.1f, .5f, .2f)).GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
         Locations = new() { Location("Vendor_BlackForest", TraderCamp), Location("Hildir_camp", HildirCamp) };
         // As in the game, most art lives on the graphics device only: the plug-in reads it through the vertex and index buffers.
         // The trader's wagon, the rugs and the cart stay readable (the wheel split, the fur drape and the cargo read them).
@@ -110,29 +110,21 @@ public static partial class GamePrefabs
     }
 
     // A buildable piece: ZNetView, Piece and WearNTear with its intact model under "new".
-    static GameObject Piece(string name, string title, out Transform model, params (string item, int amount)[] cost)
+    static GameObject Piece(string name, string title, out Transform model)
     {
         var go = Prefab(name);
-        var piece = go.AddComponent<Piece>();
-        piece.m_name = title;
-        var res = new List<Piece.Requirement>();
-        foreach (var (item, amount) in cost)
-        {
-            var drop = s_list.Find(p => p.name == item)?.GetComponent<ItemDrop>();
-            if (drop != null) res.Add(new Piece.Requirement { m_resItem = drop, m_amount = amount });
-        }
-        piece.m_resources = res.ToArray();
+        go.AddComponent<Piece>().m_name = title;
         model = Obj("new", go.transform).transform;
         go.AddComponent<WearNTear>().m_new = model.gameObject;
         return go;
     }
 
-    // An item: ItemDrop, and its held model under "attach" (what the plug-in copies).
-    static GameObject Item(string name, string title, ItemDrop.ItemType type, int stack, Material mat, Vector3 size)
+    // An item: ItemDrop, and its held model under "attach" (what the plug-in copies). Materials (they stack) weigh half.
+    static GameObject Item(string name, string title, int stack, Material mat, Vector3 size)
     {
         var go = Prefab(name);
         var shared = go.AddComponent<ItemDrop>().m_itemData.m_shared;
-        shared.m_name = title; shared.m_itemType = type; shared.m_maxStackSize = stack; shared.m_weight = type == ItemDrop.ItemType.Material ? .5f : 1f;
+        shared.m_name = title; shared.m_maxStackSize = stack; shared.m_weight = stack > 1 ? .5f : 1f;
         Render(Obj("attach", go.transform).transform, "model", Vector3.zero, size, mat);
         return go;
     }
@@ -197,18 +189,18 @@ public static partial class GamePrefabs
 
     static void Items()
     {
-        Item("Wood", "$item_wood", ItemDrop.ItemType.Material, 50, M("wood"), new Vector3(.2f, .2f, .9f));
-        Item("Iron", "$item_iron", ItemDrop.ItemType.Material, 30, M("iron"), new Vector3(.3f, .1f, .12f));
-        Item("IronNails", "$item_ironnails", ItemDrop.ItemType.Material, 100, M("iron"), new Vector3(.02f, .12f, .02f));
-        Item("LeatherScraps", "$item_leatherscraps", ItemDrop.ItemType.Material, 50, M("leather"), new Vector3(.3f, .03f, .25f));
-        Item("DeerHide", "$item_deerhide", ItemDrop.ItemType.Material, 50, M("leather"), new Vector3(.6f, .04f, .5f));
-        Item("LoxPelt", "$item_loxpelt", ItemDrop.ItemType.Material, 50, M("hide"), new Vector3(.9f, .06f, .7f));
-        Item("ShieldWood", "$item_shield_wood", ItemDrop.ItemType.Shield, 1, M("wood"), new Vector3(.7f, .9f, .08f));
-        var lantern = Item("Lantern", "$item_lantern", ItemDrop.ItemType.Torch, 1, M("lantern"), new Vector3(.22f, .34f, .22f));
+        Item("Wood", "$item_wood", 50, M("wood"), new Vector3(.2f, .2f, .9f));
+        Item("Iron", "$item_iron", 30, M("iron"), new Vector3(.3f, .1f, .12f));
+        Item("IronNails", "$item_ironnails", 100, M("iron"), new Vector3(.02f, .12f, .02f));
+        Item("LeatherScraps", "$item_leatherscraps", 50, M("leather"), new Vector3(.3f, .03f, .25f));
+        Item("DeerHide", "$item_deerhide", 50, M("leather"), new Vector3(.6f, .04f, .5f));
+        Item("LoxPelt", "$item_loxpelt", 50, M("hide"), new Vector3(.9f, .06f, .7f));
+        Item("ShieldWood", "$item_shield_wood", 1, M("wood"), new Vector3(.7f, .9f, .08f));
+        var lantern = Item("Lantern", "$item_lantern", 1, M("lantern"), new Vector3(.22f, .34f, .22f));
         var light = Obj("Point light", lantern.transform.Find("attach")).AddComponent<Light>();
         light.type = LightType.Point; light.range = 8f; light.intensity = 1.4f; light.color = new Color(1f, .8f, .55f); light.shadows = LightShadows.Soft;
         // A tankard: a cup on a wider foot, so its flat base is the largest face at one end.
-        var tankard = Item("Tankard", "$item_tankard", ItemDrop.ItemType.Misc, 1, M("wood"), new Vector3(.1f, .16f, .1f));
+        var tankard = Item("Tankard", "$item_tankard", 1, M("wood"), new Vector3(.1f, .16f, .1f));
         tankard.transform.Find("attach/model").GetComponent<MeshFilter>().sharedMesh =
             new MeshBuilder().Box(new Vector3(0, .09f, 0), new Vector3(.1f, .16f, .1f)).Box(new Vector3(0, .01f, 0), new Vector3(.14f, .02f, .14f)).Box(new Vector3(.075f, .1f, 0), new Vector3(.03f, .08f, .02f)).Build("tankard");
     }
@@ -217,18 +209,17 @@ public static partial class GamePrefabs
 
     static void Pieces()
     {
-        (string, int)[] wood = { ("Wood", 2) };
         Transform m;
-        Piece("wood_pole_log", "$piece_woodpole", out m, wood); Render(m, "log", new Vector3(0, 1f, 0), new Vector3(.2f, 2f, .2f), M("wood_log"));
-        Piece("wood_pole_log_4", "$piece_woodpole2", out m, wood); Render(m, "log", new Vector3(0, 2f, 0), new Vector3(.2f, 4f, .2f), M("wood_log"));
-        Piece("wood_beam", "$piece_woodbeam", out m, wood); Render(m, "beam", Vector3.zero, new Vector3(2f, .2f, .2f), M("wood"));
+        Piece("wood_pole_log", "$piece_woodpole", out m); Render(m, "log", new Vector3(0, 1f, 0), new Vector3(.2f, 2f, .2f), M("wood_log"));
+        Piece("wood_pole_log_4", "$piece_woodpole2", out m); Render(m, "log", new Vector3(0, 2f, 0), new Vector3(.2f, 4f, .2f), M("wood_log"));
+        Piece("wood_beam", "$piece_woodbeam", out m); Render(m, "beam", Vector3.zero, new Vector3(2f, .2f, .2f), M("wood"));
         Floor("wood_floor", 2f);
         Floor("wood_floor_1x1", 1f);
-        var roof = Piece("wood_roof", "$piece_woodroof", out m, wood);
+        var roof = Piece("wood_roof", "$piece_woodroof", out m);
         Render(m, "roof", Vector3.zero, new Vector3(2f, .1f, 2f), M("wood"));
         roof.GetComponent<WearNTear>().m_snow = Render(roof.transform, "snow", new Vector3(0, .06f, 0), new Vector3(2f, .02f, 2f), M("snow")).GetComponent<MeshRenderer>();
 
-        var chest = Piece("piece_chest_wood", "$piece_chestwood", out m, wood);
+        var chest = Piece("piece_chest_wood", "$piece_chestwood", out m);
         Render(m, "body", new Vector3(0, .3f, 0), new Vector3(1f, .6f, .6f), M("wood"));
         var c = chest.AddComponent<Container>();
         c.m_name = "$piece_chestwood"; c.m_width = 5; c.m_height = 2;
@@ -254,7 +245,7 @@ public static partial class GamePrefabs
         mt.m_writeSwitch = Switch(map.transform, "WriteMap", new Vector3(.5f, 1.03f, .3f), new Vector3(.2f, .15f, .2f), "$piece_cartographytable_write");
 
         // The spice rack: a rail on two posts, four cords each ending in a bundle of herbs.
-        Piece("cauldron_ext1_spice", "$piece_cauldron_ext1", out m, wood);
+        Piece("cauldron_ext1_spice", "$piece_cauldron_ext1", out m);
         var rack = new MeshBuilder().Box(new Vector3(0, .975f, 0), new Vector3(1.2f, .05f, .06f));
         var cords = new MeshBuilder(); var herbs = new MeshBuilder();
         for (int i = 0; i < 4; i++)
@@ -268,7 +259,7 @@ public static partial class GamePrefabs
         Render(m, "herbs", herbs.Build("spice_herbs"), M("herbs"));
 
         // A fire pit: its heat area is what a bed needs nearby.
-        var fire = Piece("fire_pit", "$piece_firepit", out m, ("Wood", 5));
+        var fire = Piece("fire_pit", "$piece_firepit", out m);
         Comfort(fire, global::Piece.ComfortGroup.Fire);
         Render(m, "stones", new Vector3(0, .1f, 0), new Vector3(1.2f, .2f, 1.2f), M("iron"));
         Render(m, "logs", new Vector3(0, .25f, 0), new Vector3(.6f, .15f, .6f), M("wood_log"));
@@ -287,7 +278,7 @@ public static partial class GamePrefabs
             string id = "banner0" + (i + 1);
             var cloth = Mat(id, "Custom/Cloth", Color.white, Tex(id + "_d", (x, y) => y >= 14 ? new Color(0, 0, 0, 0) : Shade(tint[i], x % 5 == 0 ? .7f : 1f)));
             cloth.SetFloat("_Cutoff", .5f);
-            Piece("piece_" + id, "$piece_" + id, out m, ("Wood", 2), ("LeatherScraps", 2));
+            Piece("piece_" + id, "$piece_" + id, out m);
             Render(m, "pole", new Vector3(0, 1.1f, 0), new Vector3(.9f, .06f, .06f), M("wood"));
             Render(m, "cloth", new Vector3(0, .3f, 0), new Vector3(.8f, 1.6f, .02f), cloth);
             Comfort(s_list[^1], global::Piece.ComfortGroup.Banner);
@@ -296,13 +287,13 @@ public static partial class GamePrefabs
 
     static void Comfort(GameObject go, Piece.ComfortGroup group)
     {
-        var p = go.GetComponent<Piece>(); p.m_comfort = 1; p.m_comfortGroup = group; p.m_category = global::Piece.PieceCategory.Furniture;
+        var p = go.GetComponent<Piece>(); p.m_comfort = 1; p.m_comfortGroup = group;
     }
 
     static void Floor(string name, float size)
     {
         // Boards with gaps between them, each on its own band of the atlas; a worn copy hangs outside "new".
-        var go = Piece(name, "$piece_woodfloor", out var m, ("Wood", 1));
+        var go = Piece(name, "$piece_woodfloor", out var m);
         int boards = (int)(size * 2);
         var mb = new MeshBuilder();
         for (int i = 0; i < boards; i++)
@@ -315,7 +306,7 @@ public static partial class GamePrefabs
 
     static GameObject Table(string name, string title, Vector3 size)
     {
-        var go = Piece(name, title, out var m, ("Wood", 10));
+        var go = Piece(name, title, out var m);
         var mb = new MeshBuilder().Box(new Vector3(0, size.y - .04f, 0), new Vector3(size.x, .08f, size.z), 0, new Rect(0, 0, 1f, .5f));
         for (int i = 0; i < 4; i++) mb.Box(new Vector3((i & 1) == 0 ? -size.x * .42f : size.x * .42f, (size.y - .08f) * .5f, (i & 2) == 0 ? -size.z * .38f : size.z * .38f), new Vector3(.08f, size.y - .08f, .08f));
         Render(m, "table", mb.Build(name), M("wood"));
@@ -334,7 +325,7 @@ public static partial class GamePrefabs
     // A flat rug; the lox rug has a fur-tips layer and a low-detail copy behind an LODGroup.
     static void Rug(string name, string title, string mat, float x, float z)
     {
-        var go = Piece(name, title, out var m, ("LoxPelt", 4));
+        var go = Piece(name, title, out var m);
         Comfort(go, global::Piece.ComfortGroup.Carpet);
         var main = Render(m, "rug", new Vector3(0, .02f, 0), new Vector3(x, .04f, z), M(mat)).GetComponent<Renderer>();
         if (name != "rug_fur") return;

@@ -8,7 +8,7 @@ public static partial class GamePrefabs
 {
     static void Cart()
     {
-        var go = Piece("Cart", "$tool_cart", out var m, ("Wood", 20), ("IronNails", 10));
+        var go = Piece("Cart", "$tool_cart", out var m);
         go.AddComponent<Rigidbody>().mass = 20f;
         var c = go.AddComponent<Container>();
         c.m_name = "$tool_cart"; c.m_width = 8; c.m_height = 4;
@@ -45,7 +45,7 @@ public static partial class GamePrefabs
         var lox = Prefab("Lox");
         lox.AddComponent<Rigidbody>().mass = 200f;
         var cap = lox.AddComponent<CapsuleCollider>(); cap.center = new Vector3(0, 1.3f, 0); cap.radius = 1f; cap.height = 3.4f; cap.direction = 2;
-        var ch = lox.AddComponent<Character>(); ch.m_name = "$enemy_lox"; ch.m_health = 1000f; ch.m_runSpeed = 5f;
+        var ch = lox.AddComponent<Character>(); ch.m_health = 1000f; ch.m_runSpeed = 5f;
         Render(lox.transform, "body", new MeshBuilder().Box(new Vector3(0, 1.5f, 0), new Vector3(1.6f, 1.6f, 3f)).Box(new Vector3(0, 1.8f, -1.8f), new Vector3(.8f, .8f, .8f)).Build("lox"), M("hide"));
 
         var player = Prefab("Player");
@@ -56,7 +56,7 @@ public static partial class GamePrefabs
     }
 
     static ZoneSystem.ZoneLocation Location(string name, Func<GameObject> build) =>
-        new() { m_name = name, m_prefabName = name, m_prefab = new SoftReference<GameObject>(Runtime.Register(name, () => build())) };
+        new() { m_name = name, m_prefabName = name, m_prefab = new SoftReference<GameObject>(Runtime.Register(() => build())) };
 
     static GameObject Root(string name)
     {

@@ -7,14 +7,13 @@ using UnityEngine;
 public class Character : MonoBehaviour
 {
     private static readonly List<Character> s_characters = new();
-    public string m_name = "";
     public float m_health = 100f;
     public float m_runSpeed = 4f;
     public bool m_tamed;
     public Rigidbody m_body;
     protected ZNetView m_nview;
     protected SEMan m_seman;
-    private float m_hp = float.NaN;
+    private float m_hp;
     private Vector3 m_moveDir;
     private Rigidbody m_lastGroundBody;
     private Collider m_lastGroundCollider;
@@ -29,7 +28,7 @@ public class Character : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
         m_seman = new SEMan();
-        if (float.IsNaN(m_hp)) m_hp = m_health;
+        m_hp = m_health;
         s_characters.Add(this);
     }
 
@@ -39,13 +38,11 @@ public class Character : MonoBehaviour
     // Health and tameness live in the ZDO like the game's (fields for an object without one).
     private bool Valid => m_nview != null && m_nview.IsValid();
     public float GetHealth() => Valid ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_hp) : m_hp;
-    public float GetMaxHealth() => m_health;
     public void SetHealth(float health) { m_hp = Mathf.Clamp(health, 0f, m_health); if (Valid) m_nview.GetZDO().Set(ZDOVars.s_health, m_hp); }
     public bool IsDead() => GetHealth() <= 0f;
     public bool IsTamed() => Valid ? m_nview.GetZDO().GetBool(ZDOVars.s_tamed, m_tamed) : m_tamed;
     public void SetTamed(bool tamed) { m_tamed = tamed; if (Valid) m_nview.GetZDO().Set(ZDOVars.s_tamed, tamed); }
     public SEMan GetSEMan() => m_seman;
-    public bool IsOwner() => Valid && m_nview.IsOwner();
     public ZDOID GetZDOID() => Valid ? m_nview.GetZDO().m_uid : ZDOID.None;
     public Vector3 GetVelocity() => m_body != null ? m_body.linearVelocity : Vector3.zero;
     public bool IsOnGround() => m_lastGroundTouch < 0.2f;
@@ -69,7 +66,6 @@ public class Character : MonoBehaviour
     protected virtual void FixedUpdate()
     {
         float dt = Time.fixedDeltaTime;
-        m_seman.Update(dt);
         m_groundForceTimer = Mathf.Max(0f, m_groundForceTimer - dt);
         UpdateGround(dt);
         // Steering only acts with input or on a body; otherwise the host's velocity stands.
@@ -119,12 +115,10 @@ public class Humanoid : Character
     protected override void Awake()
     {
         base.Awake();
-        m_inventory = new Inventory("Inventory", null, 8, 4);
+        m_inventory = new Inventory(8, 4);
     }
 
-    public Inventory GetInventory() => m_inventory;
-    public float GetMaxCarryWeight() => 300f;
-    public bool IsEncumbered() => m_inventory != null && m_inventory.GetTotalWeight() > GetMaxCarryWeight();
+    public bool IsEncumbered() => m_inventory != null && m_inventory.GetTotalWeight() > 300f;
 }
 
 public class Player : Humanoid
@@ -133,8 +127,6 @@ public class Player : Humanoid
     // Host surface: every message shown to a player, oldest first.
     public static readonly List<string> StubMessages = new();
     private static readonly List<Player> s_players = new();
-    public string m_playerName = "Player";
-    public long m_playerID = 1;
     public float m_senseRange = 20f;
     private float m_coverPercentage;
     private bool m_underRoof;
@@ -145,7 +137,6 @@ public class Player : Humanoid
     private float m_bedTimer;
     private Transform m_attachPoint;
     private Vector3 m_detachOffset;
-    private Vector3 m_lookDir = Vector3.forward;
     private CraftingStation m_currentStation;
     internal readonly HashSet<long> m_explored = new();
 
@@ -166,15 +157,12 @@ public class Player : Humanoid
     }
 
     public override bool IsPlayer() => true;
-    public long GetPlayerID() => m_playerID;
-    public string GetPlayerName() => m_playerName;
     public override bool IsAttached() => m_attached;
     public bool InBed() => m_attached && m_attachedToBed;
     public bool IsSleeping() => m_sleeping;
-    public void SetSleeping(bool sleep) => m_sleeping = sleep && InBed();
     public Transform GetAttachPoint() => m_attachPoint;
-    public void SetLookDir(Vector3 dir, float time = 0f) => m_lookDir = dir.normalized;
-    public Vector3 GetLookDir() => m_lookDir;
+    // No camera here: where the player looks is not kept.
+    public void SetLookDir(Vector3 dir, float time = 0f) { }
     public float GetCoverPercentage() => m_coverPercentage;
     public bool InShelter() => m_coverPercentage >= 0.8f && m_underRoof;
     public int GetComfortLevel() => m_comfortLevel;
@@ -188,8 +176,7 @@ public class Player : Humanoid
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool log = false)
     {
         if (string.IsNullOrEmpty(msg)) return;
-        if (MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
-        StubMessages.Add(Localization.instance != null ? Localization.instance.Localize(msg) : msg);
+        StubMessages.Add(Localization.instance.Localize(msg));
         if (StubMessages.Count > 100) StubMessages.RemoveAt(0);
     }
 
@@ -233,7 +220,7 @@ public class Player : Humanoid
         m_comfortTimer -= dt;
         if (m_comfortTimer <= 0f) { m_comfortTimer = 1f; m_comfortLevel = SE_Rested.CalculateComfortLevel(InShelter(), transform.position); }
         // A player lying in a bed falls asleep after a second.
-        if (InBed() && !m_sleeping && (m_bedTimer += dt) > 1f) SetSleeping(true);
+        if (InBed() && !m_sleeping && (m_bedTimer += dt) > 1f) m_sleeping = true;
         Vector3 p = transform.position;
         m_explored.Add(MapTable.Cell(p));
     }
@@ -253,10 +240,7 @@ public class Player : Humanoid
 public class StatusEffect
 {
     public string m_name = "";
-    public float m_ttl;
-    public float m_time;
     public int NameHash() => StringExtensionMethods.GetStableHashCode(m_name);
-    public bool IsDone() => m_ttl > 0f && m_time > m_ttl;
 }
 
 public class SE_Rested : StatusEffect
@@ -276,29 +260,9 @@ public class SE_Rested : StatusEffect
 public class SEMan
 {
     public static readonly int s_statusEffectWet = StringExtensionMethods.GetStableHashCode("Wet");
-    public static readonly int s_statusEffectRested = StringExtensionMethods.GetStableHashCode("Rested");
     private readonly List<StatusEffect> m_effects = new();
 
     public bool HaveStatusEffect(int nameHash) => m_effects.Any(e => e.NameHash() == nameHash);
-    public bool HaveStatusEffect(string name) => m_effects.Any(e => e.m_name == name);
-    public List<StatusEffect> GetStatusEffects() => m_effects;
-
-    public StatusEffect AddStatusEffect(StatusEffect effect, bool resetTime = false)
-    {
-        StatusEffect have = m_effects.FirstOrDefault(e => e.NameHash() == effect.NameHash());
-        if (have != null) { if (resetTime) have.m_time = 0f; return have; }
-        m_effects.Add(effect);
-        return effect;
-    }
-
-    public StatusEffect AddStatusEffect(string name, float ttl = 0f) => AddStatusEffect(new StatusEffect { m_name = name, m_ttl = ttl }, true);
-    public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false) =>
-        nameHash == s_statusEffectWet ? AddStatusEffect(new StatusEffect { m_name = "Wet" }, resetTime) : nameHash == s_statusEffectRested ? AddStatusEffect(new SE_Rested { m_name = "Rested" }, resetTime) : null;
+    public void AddStatusEffect(string name) { if (!HaveStatusEffect(name.GetStableHashCode())) m_effects.Add(new StatusEffect { m_name = name }); }
     public bool RemoveStatusEffect(int nameHash) => m_effects.RemoveAll(e => e.NameHash() == nameHash) > 0;
-
-    public void Update(float dt)
-    {
-        foreach (StatusEffect e in m_effects) e.m_time += dt;
-        m_effects.RemoveAll(e => e.IsDone());
-    }
 }

@@ -15,7 +15,6 @@ public class EnvMan : MonoBehaviour
 
     // Host surface: 0 is midnight, 0.5 noon.
     public void SetDayFraction(float fraction) => m_dayFraction = Mathf.Repeat(fraction, 1f);
-    public float GetDayFraction() => m_dayFraction;
     public bool IsNight() => m_dayFraction < 0.25f || m_dayFraction > 0.75f;
     public bool IsAfternoon() => m_dayFraction >= 0.5f && m_dayFraction <= 0.75f;
     public static bool CanSleep() => instance != null && (instance.IsAfternoon() || instance.IsNight());
@@ -48,15 +47,13 @@ public class Heightmap : MonoBehaviour
     public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
 
     public static Biome FindBiome(Vector3 point) => GameHost.Biome;
-    public Biome GetBiome(Vector3 point) => FindBiome(point);
 }
 
-public enum LiquidType { Water, Tar, All = 10 }
+public enum LiquidType { Water }
 
 public class Floating : MonoBehaviour
 {
-    public static float GetLiquidLevel(Vector3 point, float waveFactor = 1f, LiquidType type = LiquidType.All) =>
-        type == LiquidType.Tar ? -10000f : GameHost.WaterLevel;
+    public static float GetLiquidLevel(Vector3 point, float waveFactor, LiquidType type) => GameHost.WaterLevel;
 }
 
 public class Skills

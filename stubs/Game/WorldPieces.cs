@@ -7,26 +7,10 @@ using UnityEngine;
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture }
     public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
-
-    [Serializable]
-    public class Requirement
-    {
-        public ItemDrop m_resItem;
-        public int m_amount = 1;
-        public int m_amountPerLevel = 1;
-        public bool m_recover = true;
-    }
 
     internal static readonly List<Piece> s_allPieces = new();
     public string m_name = "";
-    public string m_description = "";
-    public Sprite m_icon;
-    public PieceCategory m_category;
-    public Requirement[] m_resources = Array.Empty<Requirement>();
-    public CraftingStation m_craftingStation;
-    public bool m_canBeRemoved = true;
     public int m_comfort;
     public ComfortGroup m_comfortGroup;
 
@@ -38,7 +22,6 @@ public class WearNTear : MonoBehaviour
 {
     public GameObject m_new, m_worn, m_broken, m_wet;
     public MeshRenderer m_snow, m_snowWorn, m_snowBroken;
-    public float m_health = 100f;
 }
 
 public class CraftingStation : MonoBehaviour, Hoverable, Interactable
@@ -63,28 +46,22 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public Transform m_roofCheckPoint;
     public Transform m_connectionPoint;
     public Collider m_effectAreaCollider;
-    private ZNetView m_nview;
 
     public static List<CraftingStation> GetAllStations() => s_allStations;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
-        m_nview = GetComponentInParent<ZNetView>();
         if (!s_allStations.Contains(this)) s_allStations.Add(this);
     }
 
     private void OnDestroy() => s_allStations.Remove(this);
 
-    public string GetHoverName() => m_name;
-
     public string GetHoverText()
     {
         string text = m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] Use";
-        return Localization.instance != null ? Localization.instance.Localize(text) : text;
+        return Localization.instance.Localize(text);
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     // Opens crafting for the player after the station's roof and fire checks.
     public bool Interact(Humanoid user, bool repeat, bool alt)
@@ -133,13 +110,10 @@ public class Switch : MonoBehaviour, Hoverable, Interactable
         return m_onUse != null && m_onUse(this, user, null);
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_onUse != null && m_onUse(this, user, item);
-    public string GetHoverName() => m_name;
-
     public string GetHoverText()
     {
         string text = m_onHover != null ? m_onHover() : m_hoverText;
-        return Localization.instance != null ? Localization.instance.Localize(text) : text;
+        return Localization.instance.Localize(text);
     }
 }
 
@@ -210,7 +184,6 @@ public class EffectArea : MonoBehaviour
     public bool m_playerOnly;
     private Collider m_collider;
 
-    public static List<EffectArea> GetAllAreas() => s_allAreas;
     private void Awake() { m_collider = GetComponent<Collider>(); s_allAreas.Add(this); }
     private void OnDestroy() => s_allAreas.Remove(this);
 

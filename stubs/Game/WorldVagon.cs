@@ -34,7 +34,6 @@ public class Vagon : MonoBehaviour, Hoverable, Interactable
     private Rigidbody m_body;
     private LineRenderer m_lineRenderer;
     private float m_updateMassTimer;
-    private float m_wheelSpeed;
 
     private void Awake()
     {
@@ -50,15 +49,11 @@ public class Vagon : MonoBehaviour, Hoverable, Interactable
 
     private void OnDestroy() => m_instances.Remove(this);
 
-    public string GetHoverName() => m_name;
-
     public string GetHoverText()
     {
         string text = m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] " + (IsAttached() ? "Detach" : "Attach");
-        return Localization.instance != null ? Localization.instance.Localize(text) : text;
+        return Localization.instance.Localize(text);
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     // The owner toggles at once; anyone else asks the owner for the cart first.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -194,10 +189,6 @@ public class Vagon : MonoBehaviour, Hoverable, Interactable
         if (m_body != null) m_body.mass = mass;
     }
 
-    // Wheel sound follows the cart's speed (kept as a number: there is no audio here).
-    private void UpdateAudio(float dt)
-    {
-        float speed = m_body != null ? m_body.linearVelocity.magnitude : 0f;
-        m_wheelSpeed = Mathf.MoveTowards(m_wheelSpeed, speed, dt * 10f);
-    }
+    // Wheel sound: there is no audio here (the plug-in calls it by name).
+    private void UpdateAudio(float dt) { }
 }

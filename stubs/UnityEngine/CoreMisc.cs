@@ -8,12 +8,11 @@ namespace UnityEngine
     {
         internal static double s_Time;
         public static float time => (float)s_Time;
-        public static float fixedTime => (float)s_Time;
-        public static float deltaTime { get; private set; } = 0.02f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static int frameCount { get; private set; }
-        internal static void Advance(float dt) { deltaTime = fixedDeltaTime = dt; s_Time += dt; frameCount++; }
-        internal static void Reset() { s_Time = 0; deltaTime = fixedDeltaTime = 0.02f; frameCount = 0; }
+        // Every step is 1/50 s.
+        public static float deltaTime => 0.02f;
+        public static float fixedDeltaTime => 0.02f;
+        internal static void Advance() => s_Time += fixedDeltaTime;
+        internal static void Reset() => s_Time = 0;
     }
 
     public static class Random
@@ -28,7 +27,6 @@ namespace UnityEngine
     public static class Debug
     {
         static void Write(string prefix, object message) => Console.WriteLine(prefix + (message?.ToString() ?? "Null"));
-        public static void Log(object message) => Write("", message);
         public static void LogWarning(object message) => Write("[Warning] ", message);
         public static void LogError(object message) => Write("[Error] ", message);
         public static void LogException(Exception e) { StubEngine.Exceptions.Add(e); Write("[Exception] ", e); }
@@ -46,8 +44,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DefaultExecutionOrder(int order) : Attribute { public int order { get; } = order; }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent(Type type) : Attribute { public Type m_Type0 = type; }
 }
 
 namespace UnityEngine.Serialization

@@ -13,13 +13,13 @@ public static class StubEngine
     public static readonly List<Exception> Exceptions = new(); // every exception logged (lifecycle calls catch and log like the engine)
     public static event Action Resetting;
 
-    public static void Step(float dt = 0.02f)
+    public static void Step()
     {
-        Time.Advance(dt);
+        Time.Advance();
         Life.FlushDestroys();
         Life.RunStarts();
         Life.Phase(m => m.FixedUpdate);
-        try { Physics.StubSimulate(dt); } catch (Exception e) { Debug.LogException(e); }
+        try { Physics.StubSimulate(Time.fixedDeltaTime); } catch (Exception e) { Debug.LogException(e); }
         Life.RunStarts();
         Life.Phase(m => m.Update);
         Life.RunInvokes();
@@ -27,9 +27,9 @@ public static class StubEngine
         Life.Phase(m => m.LateUpdate);
         Life.FlushDestroys();
     }
-    public static void Run(float seconds, float dt = 0.02f)
+    public static void Run(float seconds)
     {
-        for (int i = Math.Max(1, (int)MathF.Round(seconds / dt)); i > 0; i--) Step(dt);
+        for (int i = Math.Max(1, (int)MathF.Round(seconds / Time.fixedDeltaTime)); i > 0; i--) Step();
     }
     public static void Reset()
     {
@@ -47,7 +47,6 @@ internal static class StubMessages
     internal static void Send(GameObject go, string method, params object[] args)
     {
         if (!go) return;
-        args ??= Array.Empty<object>();
         foreach (var c in go.m_Components.ToArray())
             if (c is MonoBehaviour b && !b.m_Destroyed && b.m_Enabled) Life.Call(b, Life.Find(b.GetType(), method, args.Length), args);
     }
@@ -62,7 +61,7 @@ internal static class Life
     internal static readonly List<MonoBehaviour> Behaviours = new();
     internal static MonoBehaviour[] Sorted;
     internal static readonly List<Invocation> Invokes = new();
-    internal static readonly List<(Object obj, double due)> Pending = new();
+    internal static readonly List<Object> Pending = new();
     static readonly Dictionary<Type, LifeMethods> s_Methods = new();
     static readonly Dictionary<(Type, string, int), MethodInfo> s_Named = new();
 
@@ -135,15 +134,13 @@ internal static class Life
     }
 
     // Object.Destroy is carried out at the end of the frame (or at the start of the next Step if called between frames).
-    internal static void QueueDestroy(Object o, float t)
+    internal static void QueueDestroy(Object o)
     {
-        if (!Pending.Any(p => ReferenceEquals(p.obj, o))) Pending.Add((o, Time.s_Time + Math.Max(0, t)));
+        if (!Pending.Any(p => ReferenceEquals(p, o))) Pending.Add(o);
     }
     internal static void FlushDestroys()
     {
-        for (int i = 0; i < Pending.Count;)
-            if (Pending[i].due <= Time.s_Time + 1e-5) { var o = Pending[i].obj; Pending.RemoveAt(i); DestroyNow(o); }
-            else i++;
+        while (Pending.Count > 0) { var o = Pending[0]; Pending.RemoveAt(0); DestroyNow(o); }
     }
     internal static void DestroyNow(Object o)
     {
@@ -200,7 +197,7 @@ internal static class Life
         {
             var b = inv.Target;
             if (!Invokes.Contains(inv) || !b.m_GameObject.activeInHierarchy) continue;
-            if (inv.Rate > 0) inv.Due += inv.Rate; else Invokes.Remove(inv);
+            inv.Due += inv.Rate;
             var m = Find(b.GetType(), inv.Method, 0);
             if (m == null) Debug.LogError($"Trying to Invoke method: {b.GetType().Name}.{inv.Method} couldn't be called.");
             Call(b, m);
@@ -215,7 +212,7 @@ internal static class Cloner
     static readonly Dictionary<(Type, bool), FieldInfo[]> s_Fields = new();
     static readonly HashSet<Type> s_Bases = new() { typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(object), typeof(ValueType) };
 
-    internal static Object Instantiate(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)
+    internal static Object Instantiate(Object original, Transform parent, Vector3? pos, Quaternion? rot)
     {
         if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
         if (original is not GameObject && original is not Component)
@@ -231,7 +228,7 @@ internal static class Cloner
         if (parent is not null && parent.m_Destroyed) parent = null;
         rt.m_Parent = parent; parent?.m_Children.Add(rt);
         if (pos.HasValue) { rt.rotation = rot.Value; rt.position = pos.Value; }
-        else if (parent == null || worldStays) { rt.rotation = st.rotation; rt.position = st.position; }
+        else if (parent == null) { rt.rotation = st.rotation; rt.position = st.position; }
         foreach (var (s, d) in pairs)
         {
             // Scripts keep their public and [SerializeField] fields; built-in components copy all their state.

@@ -17,7 +17,6 @@ public class Object
         get => this is Component c ? c.m_GameObject?.m_Name : m_Name;
         set { if (this is not Component c) m_Name = value; else if (c.m_GameObject != null) c.m_GameObject.m_Name = value; }
     }
-    public int GetInstanceID() => m_Id;
     // Copy used by Instantiate for non-GameObject objects; render types override it for deep copies.
     protected internal virtual Object StubClone()
     {
@@ -36,11 +35,11 @@ public class Object
     public override int GetHashCode() => m_Id;
     public override string ToString() => $"{name} ({GetType().FullName})";
 
-    public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Instantiate(original, null, false, null, null);
-    public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays = false) where T : Object => (T)Cloner.Instantiate(original, parent, worldPositionStays, null, null);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent = null) where T : Object => (T)Cloner.Instantiate(original, parent, true, position, rotation);
-    public static void Destroy(Object obj, float t = 0) { if (obj) Life.QueueDestroy(obj, t); }
-    public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false) => Life.DestroyNow(obj);
+    public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Instantiate(original, null, null, null);
+    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Instantiate(original, parent, null, null);
+    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Instantiate(original, null, position, rotation);
+    public static void Destroy(Object obj) { if (obj) Life.QueueDestroy(obj); }
+    public static void DestroyImmediate(Object obj) => Life.DestroyNow(obj);
     public static void DontDestroyOnLoad(Object target) { }
 }
 
@@ -56,8 +55,6 @@ public sealed class GameObject : Object
         transform = new Transform { m_GameObject = this };
         m_Components.Add(transform);
     }
-    public GameObject(string name, params Type[] components) : this(name) { foreach (var t in components) AddComponent(t); }
-    public GameObject gameObject => this;
     public bool activeSelf => m_ActiveSelf;
     public bool activeInHierarchy => !m_Destroyed && m_ActiveSelf && (transform.m_Parent == null || transform.m_Parent.m_GameObject.activeInHierarchy);
     public void SetActive(bool value)
@@ -71,8 +68,6 @@ public sealed class GameObject : Object
     public Component AddComponent(Type type)
     {
         if (m_Destroyed || type == typeof(Transform)) return null;
-        foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
-            if (rc.m_Type0 != typeof(Transform) && GetComponent(rc.m_Type0) == null) AddComponent(rc.m_Type0);
         var c = (Component)Activator.CreateInstance(type, true);
         c.m_GameObject = this; m_Components.Add(c);
         Life.Added(c);
@@ -80,8 +75,6 @@ public sealed class GameObject : Object
     }
 
     public T GetComponent<T>() { foreach (var c in m_Components) if (c is T t) return t; return default; }
-    public Component GetComponent(Type type) => m_Components.FirstOrDefault(type.IsInstanceOfType);
-    public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
     public T[] GetComponents<T>() => m_Components.OfType<T>().ToArray();
 
     // Depth-first, self first; inactive objects are skipped unless asked for.
@@ -116,8 +109,6 @@ public class Component : Object
     public GameObject gameObject => m_GameObject;
     public Transform transform => m_GameObject?.transform;
     public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
     public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
@@ -137,11 +128,8 @@ public class Behaviour : Component
 
 public class MonoBehaviour : Behaviour
 {
-    public void Invoke(string methodName, float time) => Life.AddInvoke(this, methodName, time, -1);
     public void InvokeRepeating(string methodName, float time, float repeatRate) => Life.AddInvoke(this, methodName, time, repeatRate);
     public void CancelInvoke() => Life.Invokes.RemoveAll(i => i.Target == this);
-    public void CancelInvoke(string methodName) => Life.Invokes.RemoveAll(i => i.Target == this && i.Method == methodName);
-    public bool IsInvoking(string methodName = null) => Life.Invokes.Any(i => i.Target == this && (methodName == null || i.Method == methodName));
 }
 
 public class Transform : Component, IEnumerable
@@ -155,18 +143,17 @@ public class Transform : Component, IEnumerable
     public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
     public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value.normalized; }
     public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
-    public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => m_LocalRotation = Quaternion.Euler(value); }
+    public Vector3 localEulerAngles => m_LocalRotation.eulerAngles;
     public Vector3 position
     {
-        get => m_Parent == null ? m_LocalPosition : m_Parent.localToWorldMatrix.MultiplyPoint3x4(m_LocalPosition);
-        set => m_LocalPosition = m_Parent == null ? value : m_Parent.worldToLocalMatrix.MultiplyPoint3x4(value);
+        get => m_Parent == null ? m_LocalPosition : m_Parent.TransformPoint(m_LocalPosition);
+        set => m_LocalPosition = m_Parent == null ? value : m_Parent.InverseTransformPoint(value);
     }
     public Quaternion rotation
     {
         get => m_Parent == null ? m_LocalRotation : (m_Parent.rotation * m_LocalRotation).normalized;
         set => m_LocalRotation = (m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value).normalized;
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     // Scale seen in world space along this transform's own axes (diagonal of R^-1 * world matrix).
     public Vector3 lossyScale
     {
@@ -177,9 +164,9 @@ public class Transform : Component, IEnumerable
             return new Vector3((inv * (Vector3)m.GetColumn(0)).x, (inv * (Vector3)m.GetColumn(1)).y, (inv * (Vector3)m.GetColumn(2)).z);
         }
     }
-    public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-    public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-    public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+    public Vector3 right => rotation * Vector3.right;
+    public Vector3 up => rotation * Vector3.up;
+    public Vector3 forward => rotation * Vector3.forward;
     public Matrix4x4 localToWorldMatrix
     {
         get { var m = Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale); return m_Parent == null ? m : m_Parent.localToWorldMatrix * m; }
@@ -187,12 +174,10 @@ public class Transform : Component, IEnumerable
     public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
     public void SetPositionAndRotation(Vector3 p, Quaternion r) { rotation = r; position = p; }
     public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
     public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
     public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
-    public Transform parent { get => m_Parent; set => SetParent(value, true); }
-    public void SetParent(Transform p) => SetParent(p, true);
+    public Transform parent => m_Parent;
     public void SetParent(Transform p, bool worldPositionStays)
     {
         if (p is not null && p.m_Destroyed) p = null;

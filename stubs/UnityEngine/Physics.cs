@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace UnityEngine;
 
-public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
 public struct RaycastHit
 {
@@ -13,15 +13,13 @@ public struct RaycastHit
     public Vector3 normal { get; set; }
     public float distance { get; set; }
     public Collider collider { get; internal set; }
-    public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-    public Transform transform { get { var b = rigidbody; return b != null ? b.transform : collider != null ? collider.transform : null; } }
 }
 
 public static class Physics
 {
     public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = ~IgnoreRaycastLayer, AllLayers = ~0;
-    static Physics() => StubEngine.Resetting += () => { gravity = new(0f, -9.81f, 0f); ignored.Clear(); touching.Clear(); };
-    public static Vector3 gravity { get; set; } = new(0f, -9.81f, 0f);
+    static Physics() => StubEngine.Resetting += () => { ignored.Clear(); touching.Clear(); };
+    public static Vector3 gravity => new(0f, -9.81f, 0f);
     public static void SyncTransforms() { }
 
     // Ignored collider pairs (both orders) and trigger pairs touching at the last step.
@@ -67,11 +65,8 @@ public static class Physics
     {
         if (orientation.x == 0 && orientation.y == 0 && orientation.z == 0 && orientation.w == 0) orientation = Quaternion.identity;
         var half = Geo.Abs(halfExtents); var r = orientation;
-        var ext = Geo.Abs(r * new Vector3(half.x, 0, 0)) + Geo.Abs(r * new Vector3(0, half.y, 0)) + Geo.Abs(r * new Vector3(0, 0, half.z));
-        return Overlap(p => OnBox(p, center, half, r), new Bounds(center, ext * 2f), layerMask, q);
+        return Overlap(p => OnBox(p, center, half, r), Geo.Box(Matrix4x4.TRS(center, r, Vector3.one), Vector3.zero, half), layerMask, q);
     }
-    public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-        OverlapBox(center, halfExtents, orientation, layermask, q).Length > 0;
 
     // One physics step: bodies move by their velocities, then trigger pairs get enter/stay/exit messages.
     public static void StubSimulate(float dt)

@@ -3,18 +3,17 @@ using System.Collections.Generic;
 
 namespace UnityEngine;
 
-public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+public enum ForceMode { Force = 0, Acceleration = 5 }
 
 public class Rigidbody : Component
 {
     internal static readonly List<Rigidbody> All = new();
     public float mass { get; set; } = 1f;
     public bool isKinematic { get; set; }
-    private Vector3? com, inertia;
     // dv and dw: velocity changes from forces, applied at the next simulate step as the engine does.
-    private Vector3 v, w, dv, dw, force, torque;
-    // Forces applied between the last two simulate steps, as force (N) and torque, whatever their ForceMode.
-    public Vector3 StubLastForce, StubLastTorque;
+    private Vector3 v, w, dv, dw, force;
+    // Forces applied between the last two simulate steps, as force (N), whatever their ForceMode.
+    public Vector3 StubLastForce;
 
     internal override void StubOnCreated() { base.StubOnCreated(); if (!All.Contains(this)) All.Add(this); }
     internal override void StubOnDestroyed() { base.StubOnDestroyed(); All.Remove(this); }
@@ -22,11 +21,9 @@ public class Rigidbody : Component
     public Vector3 linearVelocity { get => v; set => v = value; }
     public Vector3 angularVelocity { get => w; set => w = value; }
     public Vector3 position { get => transform.position; set => transform.position = value; }
-    public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-    // Both follow the colliders unless set, as the engine's automatic mode does.
-    public Vector3 centerOfMass { get => com ?? AutoCenter(); set => com = value; }
-    public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-    public Vector3 inertiaTensor { get => inertia ?? AutoInertia(); set => inertia = value; }
+    public Quaternion rotation { set => transform.rotation = value; }
+    // Center of mass and inertia follow the colliders, as the engine's automatic mode does.
+    public Vector3 worldCenterOfMass => transform.TransformPoint(AutoCenter());
 
     private IEnumerable<Collider> Own()
     {
@@ -50,7 +47,7 @@ public class Rigidbody : Component
             for (int i = 0; i < 8; i++)
             {
                 var p = transform.InverseTransformDirection(new Vector3((i & 1) == 0 ? b.min.x : b.max.x, (i & 2) == 0 ? b.min.y : b.max.y, (i & 4) == 0 ? b.min.z : b.max.z) - transform.position);
-                min = Geo.Min(min, p); max = Geo.Max(max, p); any = true;
+                min = Vector3.Min(min, p); max = Vector3.Max(max, p); any = true;
             }
         }
         if (!any) return Vector3.one * mass;
@@ -66,8 +63,6 @@ public class Rigidbody : Component
         {
             case ForceMode.Force: dv += f / m * dt; force += f; break;
             case ForceMode.Acceleration: dv += f * dt; force += f * m; break;
-            case ForceMode.Impulse: dv += f / m; force += f / dt; break;
-            default: dv += f; force += f * m / dt; break;
         }
     }
     public void AddTorque(Vector3 t, ForceMode mode = ForceMode.Force)
@@ -77,17 +72,14 @@ public class Rigidbody : Component
         // Inverse inertia in the principal frame for the modes that involve mass.
         Vector3 Solve(Vector3 x)
         {
-            var r = transform.rotation; var l = Quaternion.Inverse(r) * x; var I = inertiaTensor;
+            var r = transform.rotation; var l = Quaternion.Inverse(r) * x; var I = AutoInertia();
             return r * new Vector3(I.x > 0 ? l.x / I.x : 0, I.y > 0 ? l.y / I.y : 0, I.z > 0 ? l.z / I.z : 0);
         }
         switch (mode)
         {
             case ForceMode.Force: dw += Solve(t) * dt; break;
             case ForceMode.Acceleration: dw += t * dt; break;
-            case ForceMode.Impulse: dw += Solve(t); break;
-            default: dw += t; break;
         }
-        torque += mode is ForceMode.Impulse or ForceMode.VelocityChange ? t / dt : t;
     }
     public void AddForceAtPosition(Vector3 f, Vector3 p, ForceMode mode = ForceMode.Force)
     {
@@ -101,7 +93,7 @@ public class Rigidbody : Component
     // One simulate step: position and rotation (about the center of mass) follow the velocities; no gravity, damping or contacts.
     internal void Step(float dt)
     {
-        StubLastForce = force; StubLastTorque = torque; force = torque = Vector3.zero;
+        StubLastForce = force; force = Vector3.zero;
         v += dv; w += dw; dv = dw = Vector3.zero;
         if (isKinematic || !gameObject.activeInHierarchy || Nested) return;
         float turn = w.magnitude * dt * Mathf.Rad2Deg;

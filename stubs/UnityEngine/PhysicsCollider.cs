@@ -64,7 +64,7 @@ public class CapsuleCollider : Collider
     internal override Bounds World()
     {
         Segment(out var a, out var b, out float r);
-        var e = Vector3.one * r; return Geo.MinMax(Geo.Min(a, b) - e, Geo.Max(a, b) + e);
+        var e = Vector3.one * r; return Geo.MinMax(Vector3.Min(a, b) - e, Vector3.Max(a, b) + e);
     }
     internal override Vector3 Closest(Vector3 p) { Segment(out var a, out var b, out float r); return Geo.OnSphere(p, Geo.OnSegment(p, a, b), r); }
     internal override bool Hit(Vector3 o, Vector3 d, out float t, out Vector3 n) { Segment(out var a, out var b, out float r); return Geo.RayCapsule(o, d, a, b, r, out t, out n); }
@@ -136,10 +136,8 @@ public class MeshCollider : Collider
 internal static class Geo
 {
     internal static Vector3 Abs(Vector3 v) => new(Mathf.Abs(v.x), Mathf.Abs(v.y), Mathf.Abs(v.z));
-    internal static Vector3 Min(Vector3 a, Vector3 b) => new(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Min(a.z, b.z));
-    internal static Vector3 Max(Vector3 a, Vector3 b) => new(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z));
     internal static Bounds MinMax(Vector3 lo, Vector3 hi) => new((lo + hi) * .5f, hi - lo);
-    internal static Vector3 Clamp(Vector3 p, Vector3 lo, Vector3 hi) => Max(lo, Min(hi, p));
+    internal static Vector3 Clamp(Vector3 p, Vector3 lo, Vector3 hi) => Vector3.Max(lo, Vector3.Min(hi, p));
     // World AABB of a local box (center, half extents) under a matrix.
     internal static Bounds Box(Matrix4x4 m, Vector3 c, Vector3 e) =>
         new(m.MultiplyPoint3x4(c), 2f * (Abs(m.MultiplyVector(new Vector3(e.x, 0, 0))) + Abs(m.MultiplyVector(new Vector3(0, e.y, 0))) + Abs(m.MultiplyVector(new Vector3(0, 0, e.z)))));

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine: joints (bodies, anchors, limits, break force); kept as settings, no solver.
 namespace UnityEngine;
 
-public enum ConfigurableJointMotion { Locked, Limited, Free }
+public enum ConfigurableJointMotion { Limited, Free }
 public struct SoftJointLimit { public float limit; }
 public struct SoftJointLimitSpring { public float spring, damper; }
 public struct JointLimits { public float min, max; }

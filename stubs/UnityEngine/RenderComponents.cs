@@ -19,36 +19,18 @@ namespace UnityEngine
         public Material sharedMaterial
         {
             get => m_Materials.Length > 0 ? m_Materials[0] : null;
-            set { if (m_Materials.Length == 0) m_Materials = new Material[1]; else m_Materials = (Material[])m_Materials.Clone(); m_Materials[0] = value; }
+            set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; }
         }
-        // Like the engine: the first access gives this renderer its own copies of the shared materials.
-        public Material[] materials
-        {
-            get
-            {
-                var m = (Material[])m_Materials.Clone();
-                for (int i = 0; i < m.Length; i++)
-                    if (m[i] != null && m[i].stubOwner != this) m[i] = new Material(m[i]) { name = m[i].name + " (Instance)", stubOwner = this };
-                return (Material[])(m_Materials = m).Clone();
-            }
-            set => sharedMaterials = value;
-        }
-        public Material material { get => m_Materials.Length > 0 ? materials[0] : null; set => sharedMaterial = value; }
 
         // Local-space box of what is drawn; null when nothing is.
         internal virtual Bounds? StubLocalBounds() => null;
-        // World AABB of the local box's corners.
+        // World AABB of the local box.
         public virtual Bounds bounds
         {
             get
             {
                 Bounds? local = StubLocalBounds();
-                if (local == null) return new Bounds(transform.position, Vector3.zero);
-                Bounds b = local.Value; Matrix4x4 m = transform.localToWorldMatrix;
-                Bounds w = new Bounds(m.MultiplyPoint3x4(b.min), Vector3.zero);
-                for (int i = 1; i < 8; i++)
-                    w.Encapsulate(m.MultiplyPoint3x4(new Vector3((i & 1) != 0 ? b.max.x : b.min.x, (i & 2) != 0 ? b.max.y : b.min.y, (i & 4) != 0 ? b.max.z : b.min.z)));
-                return w;
+                return local == null ? new Bounds(transform.position, Vector3.zero) : Geo.Box(transform.localToWorldMatrix, local.Value.center, local.Value.extents);
             }
         }
 
@@ -76,7 +58,7 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         [SerializeField] Mesh m_Mesh;
-        public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
+        public Mesh sharedMesh => m_Mesh;
         internal override Bounds? StubLocalBounds() => m_Mesh != null ? m_Mesh.bounds : null;
         // No bones are animated here, so the current pose is the shared mesh's rest pose.
         public void BakeMesh(Mesh mesh)
@@ -99,7 +81,6 @@ namespace UnityEngine
                 else if (m_Mesh.stubOwner != this) { var m = (Mesh)m_Mesh.StubClone(); m.name = m_Mesh.name + " Instance"; m.stubOwner = this; m_Mesh = m; }
                 return m_Mesh;
             }
-            set => m_Mesh = value;
         }
     }
 
@@ -115,17 +96,16 @@ namespace UnityEngine
         public int positionCount
         {
             get => m_Positions.Length;
-            set { var p = (Vector3[])m_Positions.Clone(); Array.Resize(ref p, Math.Max(0, value)); m_Positions = p; }
+            set => Array.Resize(ref m_Positions, Math.Max(0, value));
         }
         public void SetPosition(int index, Vector3 position)
         {
             if (index < 0 || index >= m_Positions.Length) { Debug.LogError("LineRenderer.SetPosition index out of bounds!"); return; }
-            var p = (Vector3[])m_Positions.Clone(); p[index] = position; m_Positions = p;
+            m_Positions[index] = position;
         }
         public void SetPositions(Vector3[] positions)
         {
-            var p = (Vector3[])m_Positions.Clone();
-            Array.Copy(positions, p, Math.Min(p.Length, positions.Length)); m_Positions = p;
+            Array.Copy(positions, m_Positions, Math.Min(m_Positions.Length, positions.Length));
         }
         public Vector3 GetPosition(int index) => index >= 0 && index < m_Positions.Length ? m_Positions[index] : Vector3.zero;
 
@@ -142,9 +122,9 @@ namespace UnityEngine
         }
     }
 
-    public enum LightType { Spot, Directional, Point, Rectangle, Disc }
-    public enum LightShadows { None, Hard, Soft }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
+    public enum LightType { Point }
+    public enum LightShadows { None, Soft }
+    public enum LightRenderMode { Auto, ForcePixel }
 
     public sealed class Light : Behaviour
     {
@@ -184,5 +164,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On, TwoSided }
 }

@@ -29,10 +29,7 @@ namespace UnityEngine
             if (!Loaded.TryGetValue(name, out Shader s) || s == null) Loaded[name] = s = new Shader { name = name, props = p.Split(' ') };
             return s;
         }
-        // Host: declares another shader for Find.
-        public static void StubDefine(string name, params string[] properties) { Known[name] = string.Join(" ", properties); Loaded.Remove(name); }
         internal bool Declares(string p) => Array.IndexOf(props, p) >= 0;
-        internal static bool IsTexture(string p) => p.EndsWith("Tex") || p.EndsWith("Map");
         internal static float DefaultFloat(string p) => p switch { "_Glossiness" or "_Cutoff" => .5f, "_BumpScale" or "_GlossMapScale" or "_RippleDistance" or "_ValueNoise" => 1f, _ => 0f };
         internal static Color DefaultColor(string p) => p.StartsWith("_Emissi") ? Color.black : Color.white;
     }
@@ -44,7 +41,6 @@ namespace UnityEngine
         internal readonly Dictionary<string, Color> C = new();
         internal readonly Dictionary<string, Texture> T = new();
         internal readonly Dictionary<string, (Vector2 s, Vector2 o)> ST = new();
-        internal bool Empty => F.Count + C.Count + T.Count + ST.Count == 0;
         internal bool Has(string p) => F.ContainsKey(p) || C.ContainsKey(p) || T.ContainsKey(p) || ST.ContainsKey(p);
         internal void Clear() { F.Clear(); C.Clear(); T.Clear(); ST.Clear(); }
         internal void CopyFrom(StubProps o)
@@ -61,7 +57,6 @@ namespace UnityEngine
     {
         internal readonly StubProps props = new();
         readonly HashSet<string> keywords = new();
-        internal Renderer stubOwner;
         public Shader shader { get; set; }
 
         public Material(Shader shader) { this.shader = shader; }
@@ -75,8 +70,6 @@ namespace UnityEngine
         public bool HasProperty(string name) => (shader != null && shader.Declares(name)) || props.Has(name);
         public void SetFloat(string name, float value) => props.F[name] = value;
         public float GetFloat(string name) => props.F.TryGetValue(name, out float v) ? v : shader != null && shader.Declares(name) ? Shader.DefaultFloat(name) : 0f;
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetColor(string name, Color value) => props.C[name] = value;
         public Color GetColor(string name) => props.C.TryGetValue(name, out Color v) ? v : shader != null && shader.Declares(name) ? Shader.DefaultColor(name) : default;
         public void SetTexture(string name, Texture value) => props.T[name] = value;
@@ -87,25 +80,21 @@ namespace UnityEngine
         public void SetTextureOffset(string name, Vector2 value) => props.ST[name] = (ST(name).s, value);
         public Vector2 GetTextureOffset(string name) => ST(name).o;
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Color color { set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
+        public Vector2 mainTextureOffset => GetTextureOffset("_MainTex");
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal readonly StubProps props = new();
-        public bool isEmpty => props.Empty;
         public void Clear() => props.Clear();
         public void SetFloat(string name, float value) => props.F[name] = value;
-        public float GetFloat(string name) => props.F.TryGetValue(name, out float v) ? v : 0f;
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetColor(string name, Color value) => props.C[name] = value;
         public Color GetColor(string name) => props.C.TryGetValue(name, out Color v) ? v : default;
     }

@@ -6,7 +6,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0 }
 
     // Byte copy of a mesh buffer as the GPU would hold it.
     public sealed class GraphicsBuffer : IDisposable
@@ -27,8 +27,8 @@ namespace UnityEngine
     // (position, normal, tangent, color, uv0..7), present channels only.
     public sealed class Mesh : Object
     {
-        sealed class Sub { internal int[] idx = Array.Empty<int>(); internal int max = -1; internal MeshTopology topo; }
-        static Sub S(int[] idx, MeshTopology topo = MeshTopology.Triangles) => new Sub { idx = (int[])idx.Clone(), max = idx.Length > 0 ? idx.Max() : -1, topo = topo };
+        sealed class Sub { internal int[] idx = Array.Empty<int>(); internal int max = -1; }
+        static Sub S(int[] idx) => new Sub { idx = (int[])idx.Clone(), max = idx.Length > 0 ? idx.Max() : -1 };
         Vector3[] pos = Array.Empty<Vector3>(), nrm;
         Vector4[] tan; Color[] col;
         Vector4[][] uvs = new Vector4[8][];
@@ -47,7 +47,7 @@ namespace UnityEngine
         {
             pos = (Vector3[])s.pos.Clone(); nrm = (Vector3[])s.nrm?.Clone(); tan = (Vector4[])s.tan?.Clone(); col = (Color[])s.col?.Clone();
             uvs = s.uvs.Select(u => (Vector4[])u?.Clone()).ToArray(); uvDim = (int[])s.uvDim.Clone();
-            subs = s.subs.Select(x => S(x.idx, x.topo)).ToList();
+            subs = s.subs.Select(x => S(x.idx)).ToList();
             fmt = s.fmt; box = s.box; readable = true;
         }
 
@@ -110,9 +110,10 @@ namespace UnityEngine
         public Vector3[] normals { get => Get(nrm, "normals"); set => Set(ref nrm, value, "normals"); }
         public Vector4[] tangents { get => Get(tan, "tangents"); set => Set(ref tan, value, "tangents"); }
         public Color[] colors { get => Get(col, "colors"); set => Set(ref col, value, "colors"); }
-        public Vector2[] uv { get => UV(0); set => SetUV(0, value?.Select(v => new Vector4(v.x, v.y, 0f, 0f)).ToArray(), 2); }
-        public Vector2[] uv2 { get => UV(1); set => SetUV(1, value?.Select(v => new Vector4(v.x, v.y, 0f, 0f)).ToArray(), 2); }
+        public Vector2[] uv { get => UV(0); set => SetUV(0, value); }
+        public Vector2[] uv2 { get => UV(1); set => SetUV(1, value); }
         Vector2[] UV(int ch) => Get(uvs[ch], "uv").Select(v => new Vector2(v.x, v.y)).ToArray();
+        void SetUV(int ch, IEnumerable<Vector2> v) => SetUV(ch, v?.Select(p => new Vector4(p.x, p.y, 0f, 0f)).ToArray(), 2);
         void SetUV(int ch, Vector4[] v, int dim)
         {
             if (ch < 0 || ch > 7) throw new ArgumentOutOfRangeException(nameof(ch));
@@ -124,7 +125,7 @@ namespace UnityEngine
         public void SetNormals(List<Vector3> v) => normals = v.ToArray();
         public void SetTangents(List<Vector4> v) => tangents = v.ToArray();
         public void SetColors(List<Color> v) => colors = v.ToArray();
-        public void SetUVs(int channel, List<Vector2> v) => SetUV(channel, v.Select(p => new Vector4(p.x, p.y, 0f, 0f)).ToArray(), 2);
+        public void SetUVs(int channel, List<Vector2> v) => SetUV(channel, v);
         public void SetUVs(int channel, List<Vector4> v) => SetUV(channel, v.ToArray(), 4);
         public void GetUVs(int channel, List<Vector4> output)
         {
@@ -151,7 +152,7 @@ namespace UnityEngine
         }
         public int[] triangles
         {
-            get => Access("triangles") ? subs.Where(s => s.topo == MeshTopology.Triangles).SelectMany(s => s.idx).ToArray() : Array.Empty<int>();
+            get => Access("triangles") ? subs.SelectMany(s => s.idx).ToArray() : Array.Empty<int>();
             set
             {
                 if (!Access("triangles") || !ValidIndices(value ?? Array.Empty<int>())) return;
@@ -160,9 +161,9 @@ namespace UnityEngine
             }
         }
         public int[] GetTriangles(int submesh) =>
-            Access("triangles") && SubOk(submesh, "getting triangles") && subs[submesh].topo == MeshTopology.Triangles ? (int[])subs[submesh].idx.Clone() : Array.Empty<int>();
+            Access("triangles") && SubOk(submesh, "getting triangles") ? (int[])subs[submesh].idx.Clone() : Array.Empty<int>();
         public int[] GetIndices(int submesh) => Access("indices") && SubOk(submesh, "getting indices") ? (int[])subs[submesh].idx.Clone() : Array.Empty<int>();
-        public MeshTopology GetTopology(int submesh) => SubOk(submesh, "getting topology") ? subs[submesh].topo : MeshTopology.Triangles;
+        public MeshTopology GetTopology(int submesh) { SubOk(submesh, "getting topology"); return MeshTopology.Triangles; }
         bool ValidIndices(int[] t)
         {
             if (t.Length % 3 != 0) { Debug.LogError("Failed setting triangles. The number of supplied triangle indices must be a multiple of 3."); return false; }
@@ -181,16 +182,10 @@ namespace UnityEngine
         {
             if (index < 0 || index >= subs.Count) throw new IndexOutOfRangeException("Specified submesh (" + index + ") is out of range. Must be less than subMeshCount (" + subs.Count + ").");
             Sub s = subs[index];
-            var d = new SubMeshDescriptor { indexStart = subs.Take(index).Sum(x => x.idx.Length), indexCount = s.idx.Length, topology = s.topo };
-            if (s.idx.Length > 0)
-            {
-                d.firstVertex = s.idx.Min(); d.vertexCount = s.idx.Max() - d.firstVertex + 1;
-                d.bounds = Box(s.idx.Select(i => pos[i]));
-            }
-            return d;
+            return new SubMeshDescriptor { indexStart = subs.Take(index).Sum(x => x.idx.Length), indexCount = s.idx.Length, topology = MeshTopology.Triangles };
         }
 
-        public void Clear(bool keepVertexLayout = true)
+        public void Clear()
         {
             pos = Array.Empty<Vector3>(); nrm = null; tan = null; col = null;
             uvs = new Vector4[8][]; uvDim = new int[8];
@@ -201,21 +196,16 @@ namespace UnityEngine
         // The data now lives on the GPU only; markNoLongerReadable drops the CPU access.
         public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) readable = false; }
 
-        static Bounds Box(IEnumerable<Vector3> points)
+        public void RecalculateBounds()
         {
-            bool any = false; Vector3 lo = default, hi = default;
-            foreach (var p in points)
-            {
-                if (!any) { lo = hi = p; any = true; continue; }
-                lo = new Vector3(Math.Min(lo.x, p.x), Math.Min(lo.y, p.y), Math.Min(lo.z, p.z));
-                hi = new Vector3(Math.Max(hi.x, p.x), Math.Max(hi.y, p.y), Math.Max(hi.z, p.z));
-            }
-            return any ? new Bounds((lo + hi) * 0.5f, hi - lo) : default;
+            if (pos.Length == 0) { box = default; return; }
+            Vector3 lo = pos[0], hi = pos[0];
+            foreach (var p in pos) { lo = Vector3.Min(lo, p); hi = Vector3.Max(hi, p); }
+            box = Geo.MinMax(lo, hi);
         }
-        public void RecalculateBounds() => box = Box(pos);
 
         IEnumerable<int[]> Tris() =>
-            subs.Where(s => s.topo == MeshTopology.Triangles).SelectMany(s => Enumerable.Range(0, s.idx.Length / 3).Select(t => new[] { s.idx[t * 3], s.idx[t * 3 + 1], s.idx[t * 3 + 2] }));
+            subs.SelectMany(s => Enumerable.Range(0, s.idx.Length / 3).Select(t => new[] { s.idx[t * 3], s.idx[t * 3 + 1], s.idx[t * 3 + 2] }));
         static Vector3 Unit(Vector3 v) { float m = (float)Math.Sqrt(v.x * v.x + v.y * v.y + v.z * v.z); return m > 1e-20f ? v / m : Vector3.zero; }
         // Area-weighted face normals summed per vertex index (split vertices stay split).
         Vector3[] FaceNormals()
@@ -308,12 +298,11 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16, UInt32 }
-    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7, BlendWeight, BlendIndices }
-    public enum VertexAttributeFormat { Float32, Float16, UNorm8, SNorm8, UNorm16, SNorm16, UInt8, SInt8, UInt16, SInt16, UInt32, SInt32 }
+    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7 }
+    public enum VertexAttributeFormat { Float32, Float16, UNorm8, SNorm8, UNorm16, SNorm16 }
     public struct SubMeshDescriptor
     {
-        public int indexStart, indexCount, baseVertex, firstVertex, vertexCount;
+        public int indexStart, indexCount, baseVertex;
         public MeshTopology topology;
-        public Bounds bounds;
     }
 }

@@ -5,12 +5,12 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, BGRA32 = 14, RGBAHalf = 17, RGBAFloat = 20 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, ARGBFloat = 11 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, RGBAHalf = 17, RGBAFloat = 20 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
+    public enum ColorSpace { Linear = 1 }
 
     // Texels kept on the CPU; 'gpu' is what sampling (Blit) sees, row by row from the bottom.
     public class Texture : Object
@@ -22,7 +22,6 @@ namespace UnityEngine
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
         public int anisoLevel { get; set; } = 1;
-        public virtual bool isReadable => false;
 
         internal Color Q(Color c)
         {
@@ -48,26 +47,21 @@ namespace UnityEngine
             x -= .5f; y -= .5f;
             int x0 = (int)Math.Floor(x), y0 = (int)Math.Floor(y);
             float fx = x - x0, fy = y - y0;
-            Color a = Mix(Texel(x0, y0), Texel(x0 + 1, y0), fx), b = Mix(Texel(x0, y0 + 1), Texel(x0 + 1, y0 + 1), fx);
-            return Mix(a, b, fy);
+            Color a = Color.Lerp(Texel(x0, y0), Texel(x0 + 1, y0), fx), b = Color.Lerp(Texel(x0, y0 + 1), Texel(x0 + 1, y0 + 1), fx);
+            return Color.Lerp(a, b, fy);
         }
-        static Color Mix(Color a, Color b, float t) => new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
     }
 
     public sealed class Texture2D : Texture
     {
         Color[] cpu;
         static Texture2D white;
-        public TextureFormat format { get; private set; }
-        public int mipmapCount { get; private set; }
-        public override bool isReadable => cpu != null;
+        public TextureFormat format { get; }
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             this.width = width; this.height = height; format = textureFormat;
-            mipmapCount = mipChain ? (int)Math.Floor(Math.Log2(Math.Max(1, Math.Max(width, height)))) + 1 : 1;
             eightBit = textureFormat is not (TextureFormat.RGBAHalf or TextureFormat.RGBAFloat);
             noAlpha = textureFormat == TextureFormat.RGB24;
             cpu = new Color[width * height];
@@ -76,7 +70,7 @@ namespace UnityEngine
         }
         protected internal override Object StubClone()
         {
-            var t = new Texture2D(width, height, format, mipmapCount > 1) { name = name, filterMode = filterMode, wrapMode = wrapMode, anisoLevel = anisoLevel };
+            var t = new Texture2D(width, height, format, false) { name = name, filterMode = filterMode, wrapMode = wrapMode, anisoLevel = anisoLevel };
             t.cpu = (Color[])cpu?.Clone(); t.gpu = (Color[])gpu.Clone();
             return t;
         }
@@ -98,9 +92,7 @@ namespace UnityEngine
         {
             if (cpu == null) throw new UnityException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts. You can make the texture readable in the Texture Import Settings.");
         }
-        public Color GetPixel(int x, int y) { Readable(); return cpu[Wrap(y, height) * width + Wrap(x, width)]; }
         public Color[] GetPixels() { Readable(); return (Color[])cpu.Clone(); }
-        public void SetPixel(int x, int y, Color color) { Readable(); if (x >= 0 && y >= 0 && x < width && y < height) cpu[y * width + x] = Q(color); }
         public void SetPixels(Color[] colors)
         {
             Readable();
@@ -115,7 +107,7 @@ namespace UnityEngine
             if (makeNoLongerReadable) cpu = null;
         }
         // Copies a pixel rectangle of RenderTexture.active into the CPU texels at (destX, destY).
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
+        public void ReadPixels(Rect source, int destX, int destY)
         {
             Readable();
             RenderTexture rt = RenderTexture.active;
@@ -142,7 +134,6 @@ namespace UnityEngine
         public int depth { get; }
         internal RenderTextureReadWrite readWrite;
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
         {
             this.width = width; this.height = height; this.depth = depth; this.format = format; this.readWrite = readWrite;
@@ -150,8 +141,6 @@ namespace UnityEngine
             filterMode = FilterMode.Bilinear; wrapMode = TextureWrapMode.Clamp;
         }
         public bool Create() { gpu ??= new Color[width * height]; return true; }
-        public bool IsCreated() => gpu != null;
-        public void Release() => gpu = null;
 
         // Released temporaries with the same description are handed out again, old content included.
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default,
@@ -201,5 +190,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
+    public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
 }
