@@ -59,7 +59,7 @@ public sealed class ArticulatedChassis : MonoBehaviour
             Vector3 at = shown != null ? transform.InverseTransformPoint(shown.position) : new Vector3((i % 2 == 1 ? 1 : -1) * 1.44284f, 1f, i < 2 ? -2f : 2f);
             Rigidbody axle = i < 2 ? Turntable : Carrier;
             Rigidbody wheel = Wheels[i] = Part("ChassisWheel" + (i + 1), at, 25f);
-            wheel.gameObject.AddComponent<MeshCollider>().sharedMesh = WheelMesh();
+            var rim = wheel.gameObject.AddComponent<MeshCollider>(); rim.sharedMesh = WheelMesh(); rim.convex = true;
             var fixedJoint = wheel.gameObject.AddComponent<FixedJoint>(); fixedJoint.connectedBody = axle;
             fixedJoint.breakForce = fixedJoint.breakTorque = BreakForce;
             if (shown != null) shown.SetParent(wheel.transform, true);

@@ -17,6 +17,7 @@ public sealed class HaldorWagonPlugin : BaseUnityPlugin
 	internal static ManualLogSource Log;
 	internal static ConfigEntry<bool> AllowHumanPulling, FloatOnWater;
 	private static GameObject prefabHolder;
+	private static GameObject[] wagons;
 	private Harmony harmony;
 
 	private void Awake()
@@ -45,15 +46,20 @@ public sealed class HaldorWagonPlugin : BaseUnityPlugin
 		private static void Postfix(ZNetScene __instance)
 		{
 			if (__instance.GetPrefab(FreightPrefab) != null) return;
-			GameObject cart = __instance.GetPrefab("Cart");
-			if (cart == null) { Log.LogWarning("Cart prefab not found; no wagons built."); return; }
-			if (prefabHolder == null) { prefabHolder = new GameObject("HaldorWagonPrefabs"); prefabHolder.SetActive(false); Object.DontDestroyOnLoad(prefabHolder); }
+			// Built once a session; every world load wakes a new scene, which registers the ones already built.
+			if (prefabHolder == null)
+			{
+				GameObject cart = __instance.GetPrefab("Cart");
+				if (cart == null) { Log.LogWarning("Cart prefab not found; no wagons built."); return; }
+				prefabHolder = new GameObject("HaldorWagonPrefabs"); prefabHolder.SetActive(false); Object.DontDestroyOnLoad(prefabHolder);
+				wagons = new[] { Build(cart, FreightPrefab, "Lox Wagon", false), Build(cart, NomadPrefab, "Nomad Wagon", true) };
+			}
 			ItemDrop hammer = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("Hammer")?.GetComponent<ItemDrop>() : null;
-			foreach (GameObject wagon in new[] { Build(cart, FreightPrefab, "Lox Wagon", false), Build(cart, NomadPrefab, "Nomad Wagon", true) })
+			foreach (GameObject wagon in wagons)
 			{
 				__instance.m_prefabs.Add(wagon);
 				__instance.m_namedPrefabs[wagon.name.GetStableHashCode()] = wagon;
-				if (hammer != null && hammer.m_itemData.m_shared.m_buildPieces != null) hammer.m_itemData.m_shared.m_buildPieces.m_pieces.Add(wagon);
+				if (hammer != null && hammer.m_itemData.m_shared.m_buildPieces != null) { if (!hammer.m_itemData.m_shared.m_buildPieces.m_pieces.Contains(wagon)) hammer.m_itemData.m_shared.m_buildPieces.m_pieces.Add(wagon); }
 				else Log.LogWarning("Hammer piece table not found; " + wagon.name + " is not buildable.");
 			}
 		}

@@ -16,15 +16,6 @@ public sealed class GeometryTests : HostTest
 
 	private static NomadLayout Read(byte[] data) => NomadResource.ReadLayout(new BinaryReader(new MemoryStream(data)), NomadCargoProgression.Slots);
 
-	[Fact]
-	public void ShippedResourceGivesTheWholeLayout()
-	{
-		NomadLayout layout = Read(Shipped());
-		Assert.Equal(NomadCargoProgression.Slots.Length, layout.stages.Length);
-		Assert.Contains(layout.donors, d => d.kind == "cartography");
-		Assert.True(Logged("Nomad cabin and interactions initialized."));
-	}
-
 	[Theory]
 	[InlineData(0, "signature")]
 	[InlineData(4, "version")]

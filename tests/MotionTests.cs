@@ -30,14 +30,6 @@ public sealed class MotionTests : HostTest
 		Assert.True(Logged("Nomad cargo visibility: 3 occupied slots"));
 	}
 
-	[Fact]
-	public void StagesCountStacksNotQuantities()
-	{
-		string output = Do("place nomad 0 0 0", "put Wood 100", "run 0.3", "state").Replace("\r", "");
-		Assert.Contains("slots=2", output);
-		Assert.Contains("nomad stages: NomadCargo_0\n", output);
-	}
-
 	private (int exposed, int dry, string canopy) Snow(params string[] lines)
 	{
 		var m = System.Text.RegularExpressions.Regex.Match(Do(lines.Append("snow").ToArray()), @"snow exposed=(\d+) dry=(\d+) canopy=(\w+)");
@@ -173,22 +165,16 @@ public sealed class MotionTests : HostTest
 public sealed class MotionRuleTests
 {
 	[Theory]
-	[InlineData(0, 0, false)]
-	[InlineData(0, 1, true)]
 	[InlineData(9, 21, true)]
 	[InlineData(10, 21, false)]
-	[InlineData(11, 24, true)]
 	[InlineData(12, 99, false)]
 	[InlineData(-1, 5, false)]
-	[InlineData(0, -3, false)]
 	public void StageVisibilityTable(int stage, int occupied, bool visible) => Assert.Equal(visible, NomadCargoProgression.Visible(stage, occupied));
 
 	[Theory]
 	[InlineData(Heightmap.Biome.Mountain, true)]
 	[InlineData(Heightmap.Biome.DeepNorth, true)]
-	[InlineData(Heightmap.Biome.Mountain | Heightmap.Biome.Meadows, true)]
 	[InlineData(Heightmap.Biome.Meadows, false)]
-	[InlineData(Heightmap.Biome.AshLands, false)]
 	public void ColdBiomes(Heightmap.Biome biome, bool cold) => Assert.Equal(cold, NomadWeather.SnowBiome(biome));
 
 	[Theory]

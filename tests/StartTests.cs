@@ -22,6 +22,19 @@ public sealed class StartTests : HostTest
 	}
 
 	[Fact]
+	public void ANewWorldLoadRegistersTheWagonsBuiltOnce()
+	{
+		Object.DestroyImmediate(ZNetScene.instance.gameObject);
+		GameHost.WakeScene();
+		PieceTable hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+		Assert.Single(hammer.m_pieces, p => p.name == HaldorWagonPlugin.FreightPrefab);
+		Assert.Single(hammer.m_pieces, p => p.name == HaldorWagonPlugin.NomadPrefab);
+		Assert.Contains(ZNetScene.instance.GetPrefab(HaldorWagonPlugin.FreightPrefab), hammer.m_pieces);
+		Assert.Contains(ZNetScene.instance.GetPrefab(HaldorWagonPlugin.NomadPrefab), hammer.m_pieces);
+		Assert.Single(Log, l => l.Contains("Built Lox Wagon (LoxWagon)."));
+	}
+
+	[Fact]
 	public void PlacedWagonsAreLiveWithTheirParts()
 	{
 		Do("place freight 0 0 0");

@@ -44,7 +44,7 @@ public class Localization
 
 public static class MessageHud
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
 }
 
 public class ZoneSystem : MonoBehaviour

@@ -7,7 +7,7 @@ using UnityEngine;
 
 public class Piece : MonoBehaviour
 {
-    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
+    public enum ComfortGroup { None, Fire, Banner, Carpet }
 
     internal static readonly List<Piece> s_allPieces = new();
     public string m_name = "";
@@ -176,7 +176,7 @@ public class Vegvisir : MonoBehaviour
 public class EffectArea : MonoBehaviour
 {
     [Flags]
-    public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32, WarmCozyArea = 64, PrivateProperty = 128 }
+    public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8 }
 
     private static readonly List<EffectArea> s_allAreas = new();
     public Type m_type = Type.None;

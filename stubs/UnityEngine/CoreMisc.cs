@@ -15,14 +15,7 @@ namespace UnityEngine
         internal static void Reset() => s_Time = 0;
     }
 
-    public static class Random
-    {
-        static System.Random s_Rng = new(1);
-        internal static void Reset() => s_Rng = new(1);
-        public static float value => (float)s_Rng.NextDouble();
-        public static float Range(float min, float max) => min + (max - min) * value;
-        public static int Range(int min, int max) => max <= min ? min : s_Rng.Next(min, max);
-    }
+    public static class Random { }
 
     public static class Debug
     {
@@ -49,24 +42,15 @@ namespace UnityEngine
 namespace UnityEngine.Serialization
 {
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public sealed class FormerlySerializedAsAttribute(string oldName) : Attribute { public string oldName { get; } = oldName; }
+    public sealed class FormerlySerializedAsAttribute : Attribute { }
 }
 
 namespace UnityEngine.Profiling
 {
-    public static class Profiler
-    {
-        public static void BeginSample(string name) { }
-        public static void EndSample() { }
-    }
+    public static class Profiler { }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        public string name => "main";
-        public GameObject[] GetRootGameObjects() => Life.All<GameObject>().Where(g => g.transform.m_Parent == null).ToArray();
-    }
-    public static class SceneManager { public static Scene GetActiveScene() => default; }
+    public static class SceneManager { }
 }

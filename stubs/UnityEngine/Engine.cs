@@ -36,7 +36,7 @@ public static class StubEngine
         foreach (var go in Life.All<GameObject>().Where(g => g.transform.m_Parent == null).ToList()) Life.DestroyNow(go);
         foreach (var o in Life.Live.Values.ToList()) Life.DestroyNow(o);
         Life.Live.Clear(); Life.Behaviours.Clear(); Life.Invokes.Clear(); Life.Pending.Clear(); Life.Sorted = null;
-        Time.Reset(); Random.Reset(); Exceptions.Clear();
+        Time.Reset(); Exceptions.Clear();
         Resetting?.Invoke();
     }
 }

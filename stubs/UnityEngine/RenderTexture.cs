@@ -5,11 +5,11 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, RGBAHalf = 17, RGBAFloat = 20 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
     public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror }
     public enum ColorSpace { Linear = 1 }
 
     // Texels kept on the CPU; 'gpu' is what sampling (Blit) sees, row by row from the bottom.
@@ -34,7 +34,6 @@ namespace UnityEngine
         {
             TextureWrapMode.Repeat => (i % n + n) % n,
             TextureWrapMode.Mirror => Mirror((i % (2 * n) + 2 * n) % (2 * n), n),
-            TextureWrapMode.MirrorOnce => Math.Min(i < 0 ? -i - 1 : i, n - 1),
             _ => Math.Clamp(i, 0, n - 1)
         };
         static int Mirror(int m, int n) => m >= n ? 2 * n - 1 - m : m;
@@ -62,7 +61,7 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             this.width = width; this.height = height; format = textureFormat;
-            eightBit = textureFormat is not (TextureFormat.RGBAHalf or TextureFormat.RGBAFloat);
+            eightBit = true;
             noAlpha = textureFormat == TextureFormat.RGB24;
             cpu = new Color[width * height];
             for (int i = 0; i < cpu.Length; i++) cpu[i] = Q(default);
