@@ -55,12 +55,13 @@ public sealed class HaldorWagonPlugin : BaseUnityPlugin
 				wagons = new[] { Build(cart, FreightPrefab, "Lox Wagon", false), Build(cart, NomadPrefab, "Nomad Wagon", true) };
 			}
 			ItemDrop hammer = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("Hammer")?.GetComponent<ItemDrop>() : null;
+			PieceTable pieces = hammer != null ? hammer.m_itemData.m_shared.m_buildPieces : null;
 			foreach (GameObject wagon in wagons)
 			{
 				__instance.m_prefabs.Add(wagon);
 				__instance.m_namedPrefabs[wagon.name.GetStableHashCode()] = wagon;
-				if (hammer != null && hammer.m_itemData.m_shared.m_buildPieces != null) { if (!hammer.m_itemData.m_shared.m_buildPieces.m_pieces.Contains(wagon)) hammer.m_itemData.m_shared.m_buildPieces.m_pieces.Add(wagon); }
-				else Log.LogWarning("Hammer piece table not found; " + wagon.name + " is not buildable.");
+				if (pieces == null) Log.LogWarning("Hammer piece table not found; " + wagon.name + " is not buildable.");
+				else if (!pieces.m_pieces.Contains(wagon)) pieces.m_pieces.Add(wagon);
 			}
 		}
 	}
