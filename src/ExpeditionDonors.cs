@@ -130,6 +130,9 @@ internal static class ExpeditionDonors
                 foreach (Part part in parts)
                 {
                     part.Matrix = swap * part.Matrix;
+                    // Open-lid parts stay out of the rebuilt bounds too.
+                    if (container != null && Under(part.Renderer.transform, container.m_open) && !Under(part.Renderer.transform, container.m_closed))
+                        continue;
                     Bounds mb = part.Mesh.bounds;
                     foreach (int x in new[] { -1, 1 }) foreach (int y in new[] { -1, 1 }) foreach (int z in new[] { -1, 1 })
                     {

@@ -179,16 +179,15 @@ internal static class NomadBanner
             List<NomadTriangle> cloth = NomadNativeMesh.ClipBelow(triangles, bodyTop);
             Bounds clothBounds = NomadNativeMesh.Bounds(cloth);
             // Uniform scale fits the cloth inside size without distortion. Example: cloth 2x4 into
-            // size 1x1 gives scale 0.25, width 0.5.
+            // size 1x1 gives scale 0.25.
             float scale = Mathf.Min(size.x / clothBounds.size.x, size.y / clothBounds.size.y);
-            float width = clothBounds.size.x * scale;
             visual = NomadNativeMesh.Render(parent, source.name, cloth,
                 v => new Vector3((v.x - clothBounds.center.x) * scale, (v.y - clothBounds.max.y) * scale,
                     (v.z - clothBounds.center.z) * scale));
             visual.transform.localRotation = Quaternion.Euler(0f, -90f, 0f);
-            // After the -90 degree turn, width runs along Z, so this centres the banner within
-            // size.x.
-            visual.transform.localPosition = new Vector3(top.x, top.y, top.z + size.x * 0.5f - width * 0.5f);
+            // After the -90 degree turn, width runs along Z from top.z; the mesh is already
+            // centred on X, so this centres the banner within size.x.
+            visual.transform.localPosition = new Vector3(top.x, top.y, top.z + size.x * 0.5f);
             Mesh mesh = visual.GetComponent<MeshFilter>().sharedMesh;
             // Top-edge vertices are within 0.5% of the height of the native top.
             NomadVertex[] topEdge = triangles.SelectMany(t => t.Vertices)

@@ -47,9 +47,9 @@ public sealed class NomadCartography : MonoBehaviour
         {
             var location = ZoneSystem.instance.m_locations.FirstOrDefault(l =>
                 l.m_prefabName == "Hildir_camp" || l.m_name == "Hildir_camp");
-            // Loading the prefab asset keeps a reference; retainedCamp records it for
+            // Loading the prefab asset keeps a reference, taken once; retainedCamp records it for
             // ReleaseAssets.
-            if (location != null) { location.m_prefab.Load(); retainedCamp = location; root = location.m_prefab.Asset; }
+            if (location != null) { if (retainedCamp == null) { location.m_prefab.Load(); retainedCamp = location; } root = location.m_prefab.Asset; }
         }
         if (root == null) return null;
         var table = root.GetComponentsInChildren<Vegvisir>(true).FirstOrDefault(v =>

@@ -154,6 +154,8 @@ public sealed class CabinTests : HostTest
 		Do("near BannerSelector");
 		var seen = Enumerable.Range(0, 4).Select(_ => { Do("run 0.3", "use BannerSelector"); return custom.BannerId + (custom.Extension.activeSelf ? "+" : ""); }).ToArray();
 		Assert.Equal(new[] { "piece_banner01+", "piece_banner02+", "piece_banner03+", "" }, seen);
+		Func<string, float> middle = name => { var f = Part<MeshFilter>(name); return f.transform.TransformPoint(f.sharedMesh.bounds.center).z; };
+		Assert.Equal(middle("BannerPole"), middle("piece_banner02"), 2); // the cloth hangs centred on its pole
 		Assert.Contains("Banner: None", Do("hover BannerSelector"));
 	}
 

@@ -157,8 +157,8 @@ static class Program
         float[] ropes = { -1.7f, -0.45f, 0.8f, 2.05f, 3.2f };
         L.Write(ropes.Length); Puts(ropes);
         Puts(0f, 2.4f, 2.95f); // boarding: inside the rear opening, facing forward (-z)
-        // Banner on the starboard (-x) side: selector, cloth top (its width runs along z, centred here), size.
-        Puts(-1.8f, 3.8f, -1.55f, -1.86f, 3.99f, -1.55f, 0.8f, 1.3f, 0.05f);
+        // Banner on the starboard (-x) side: selector, cloth top (its width runs along z from here, centred on the pole), size.
+        Puts(-1.8f, 3.8f, -1.55f, -1.86f, 3.99f, -1.95f, 0.8f, 1.3f, 0.05f);
         // Rear roll: anchor, centre, size, pivot (on the crossbeam), beam attachment, two supports.
         Puts(0f, 4.44f, 3.34f, 0f, 4.24f, 3.46f, 1.7f, 0.26f, 0.26f, 0f, 4.5f, 3.34f, 0f, 4.56f, 3.34f, -0.6f, 4.5f, 3.34f, 0.6f, 4.5f, 3.34f);
         // Herb mounts under the rail over the bed, with their stages.
