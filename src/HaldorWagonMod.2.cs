@@ -1,15 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection.Emit;
-using System.Runtime.CompilerServices;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
-using GUIFramework;
 using Object = UnityEngine.Object;
-using SoftReferenceableAssets;
 
 namespace HaldorWagonMod
 {

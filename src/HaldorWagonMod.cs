@@ -1,14 +1,7 @@
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.Profiling;
-using GUIFramework;
-using Random = UnityEngine.Random;
-using System.Collections;
 
 namespace HaldorWagonMod;
 

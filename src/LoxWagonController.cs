@@ -283,8 +283,8 @@ namespace HaldorWagonMod
             _checkLogged = false;
             _detachLogged = false;
             _verifyAt = Time.time + 1f;
-            _verifyTarget = ((Character)user).GetZDOID();
-            HaldorWagonPlugin.Log.LogDebug($"Player hitch requested:" + HitchState(((Component)user).gameObject));
+            _verifyTarget = user.GetZDOID();
+            HaldorWagonPlugin.Log.LogDebug("Player hitch requested:" + HitchState(user.gameObject));
         }
         private void Awake()
         {
@@ -316,14 +316,14 @@ namespace HaldorWagonMod
             Character nearest = null;
             // Candidates must be within 12 m of the cart, and among them the one whose attach
             // point is closest to the cart's anchor wins.
-            float distance = 12f;
+            float nearestGap = 12f;
             foreach (Character character in Character.GetAllCharacters())
             {
-                if (character == null || character.IsDead() || !character.IsTamed() || character.GetComponent<ZNetView>() == null || Utils.GetPrefabName(((Component)character).gameObject) != "Lox") continue;
-                if (Vector3.Distance(((Component)character).transform.position, transform.position) > 12f) continue;
-                float gap = Vector3.Distance(((Component)character).transform.TransformPoint(_cart.m_attachOffset), _cart.m_attachPoint.position);
+                if (character == null || character.IsDead() || !character.IsTamed() || character.GetComponent<ZNetView>() == null || Utils.GetPrefabName(character.gameObject) != "Lox") continue;
+                if (Vector3.Distance(character.transform.position, transform.position) > 12f) continue;
+                float gap = Vector3.Distance(character.transform.TransformPoint(_cart.m_attachOffset), _cart.m_attachPoint.position);
                 HaldorWagonPlugin.Log.LogDebug($"Candidate lox {character.GetZDOID()} distance={gap}");
-                if (gap < distance) { nearest = character; distance = gap; }
+                if (gap < nearestGap) { nearest = character; nearestGap = gap; }
             }
             return nearest;
         }
@@ -346,7 +346,7 @@ namespace HaldorWagonMod
                 HaldorWagonPlugin.Log.LogWarning("Hitch rejected: selected character is unavailable or not a tamed lox");
                 return;
             }
-            float distance = Vector3.Distance(((Component)lox).transform.position, transform.position);
+            float distance = Vector3.Distance(lox.transform.position, transform.position);
             if (distance > 12f) { HaldorWagonPlugin.Log.LogWarning($"Hitch rejected: lox distance {distance}"); return; }
             if (lox.GetComponent<Rigidbody>() == null) { HaldorWagonPlugin.Log.LogWarning("Hitch rejected: lox has no root rigidbody"); return; }
             try
@@ -355,15 +355,15 @@ namespace HaldorWagonMod
                 // origin.
                 _cart.m_attachOffset = new Vector3(0f, 1.25f, 0f);
                 _traceUntil = Time.time + 5f; _checkLogged = false; _detachLogged = false;
-                HaldorWagonPlugin.Log.LogDebug("Hitch before creation:" + HitchState(((Component)lox).gameObject));
+                HaldorWagonPlugin.Log.LogDebug("Hitch before creation:" + HitchState(lox.gameObject));
                 RequestHitch(lox);
                 _detachLogged = false;
                 ConfigurableJoint created = HitchJoint;
                 // The hitch only counts as made when the joint is connected to this exact lox's
                 // rigidbody.
-                bool ok = created != null && created.connectedBody == ((Component)lox).GetComponent<Rigidbody>();
+                bool ok = created != null && created.connectedBody == lox.GetComponent<Rigidbody>();
                 HaldorWagonPlugin.Log.LogDebug($"Hitch result: lox={target} attached={_cart.IsAttached()} connected={ok}");
-                HaldorWagonPlugin.Log.LogDebug($"Hitch created:" + HitchState(((Component)lox).gameObject));
+                HaldorWagonPlugin.Log.LogDebug("Hitch created:" + HitchState(lox.gameObject));
                 if (ok) { _verifyAt = Time.time + 1f; _verifyTarget = target; }
             }
             catch (Exception e) { HaldorWagonPlugin.Log.LogError("Hitch failed: " + e); }

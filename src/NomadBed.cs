@@ -1,5 +1,3 @@
-using UnityEngine;
-
 namespace HaldorWagonMod;
 
 internal sealed class NomadBed

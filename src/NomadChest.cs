@@ -1,12 +1,7 @@
-using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 using System;
 using System.Linq;
-using System.Reflection.Emit;
-using BepInEx.Bootstrap;
-using UnityEngine.Serialization;
-using UnityEngine.Rendering;
 
 namespace HaldorWagonMod;
 

@@ -1,7 +1,3 @@
-using BepInEx;
-using BepInEx.Configuration;
-using UnityEngine;
-
 namespace HaldorWagonMod;
 
 /// <summary>

@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
-using BepInEx;
-using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace HaldorWagonMod;
 

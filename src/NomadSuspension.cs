@@ -1,7 +1,5 @@
 using System;
-using System.Linq;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace HaldorWagonMod
 {

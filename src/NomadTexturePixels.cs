@@ -1,9 +1,4 @@
-using System;
-using System.Linq;
-using BepInEx;
-using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace HaldorWagonMod
 {
