@@ -109,7 +109,7 @@ internal static class NomadBanner
             {
                 // The 40 probes span the middle 95% of the width, so the outer mesh edges do not
                 // count.
-                float lo = Mathf.Lerp(bounds.min.x, bounds.max.x, 0.025f + 0.95f * (cell + 0.5f) / cells);
+                float x = Mathf.Lerp(bounds.min.x, bounds.max.x, 0.025f + 0.95f * (cell + 0.5f) / cells);
                 bool hit = false;
                 foreach (NomadTriangle t in triangles)
                 {
@@ -119,12 +119,12 @@ internal static class NomadBanner
                     float den = (b.y - c.y) * (a.x - c.x) + (c.x - b.x) * (a.y - c.y);
                     if (Mathf.Abs(den) < 1e-9f)
                         continue;
-                    float y1 = ((b.y - c.y) * (lo - c.x) + (c.x - b.x) * (y - c.y)) / den;
-                    float y2 = ((c.y - a.y) * (lo - c.x) + (a.x - c.x) * (y - c.y)) / den;
-                    float y3 = 1f - y1 - y2;
-                    if (y1 < -1e-4f || y2 < -1e-4f || y3 < -1e-4f)
+                    float wa = ((b.y - c.y) * (x - c.x) + (c.x - b.x) * (y - c.y)) / den;
+                    float wb = ((c.y - a.y) * (x - c.x) + (a.x - c.x) * (y - c.y)) / den;
+                    float wc = 1f - wa - wb;
+                    if (wa < -1e-4f || wb < -1e-4f || wc < -1e-4f)
                         continue;
-                    Vector2 uv = t.A.UV * y1 + t.B.UV * y2 + t.C.UV * y3;
+                    Vector2 uv = t.A.UV * wa + t.B.UV * wb + t.C.UV * wc;
                     if (opaqueAt(t, uv))
                     {
                         hit = true;

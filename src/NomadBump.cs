@@ -31,12 +31,12 @@ public sealed class NomadBump : MonoBehaviour
 
         // Speed relative to the wagon's surface, so riding alongside a moving wagon causes no
         // bump.
-        Vector3 contact = playerBody.linearVelocity -
+        Vector3 relative = playerBody.linearVelocity -
             (wagon != null ? wagon.GetPointVelocity(playerBody.position) : Vector3.zero);
-        if (contact.sqrMagnitude < (entering ? 0.04f : 0.16f))
+        if (relative.sqrMagnitude < (entering ? 0.04f : 0.16f))
             return;
         Vector3 local = (wagon != null ? wagon.transform : transform)
-            .InverseTransformDirection(contact);
+            .InverseTransformDirection(relative);
         // Forward motion becomes pitch and sideways motion becomes roll. Vertical speed above 0.2
         // adds to pitch.
         var impulse = new Vector2(-local.z * 16f, local.x * 12f);

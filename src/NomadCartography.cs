@@ -295,8 +295,7 @@ public sealed class NomadCartography : MonoBehaviour
     /// </summary>
     internal static ZNetView NetworkView(Component table)
     {
-        var cartography = table.GetComponent<NomadCartography>() != null;
-        return cartography ? table.GetComponentInParent<ZNetView>() : table.GetComponent<ZNetView>();
+        return table.GetComponent<NomadCartography>() != null ? table.GetComponentInParent<ZNetView>() : table.GetComponent<ZNetView>();
     }
 
     [HarmonyPatch(typeof(MapTable), "Start")]

@@ -36,16 +36,15 @@ namespace HaldorWagonMod
         {
             if (!mesh || !FixedFrame) return;
             Matrix4x4 local = transform.worldToLocalMatrix * FixedFrame.localToWorldMatrix * restMatrix;
-            Matrix4x4 inverse = local.inverse;
             // Normals use the inverse transpose so they stay perpendicular under non-uniform
             // scale.
-            Matrix4x4 direction = inverse.transpose;
+            Matrix4x4 normalMatrix = local.inverse.transpose;
             for (int i=0; i<rest.Length; i++)
             {
                 // Blends each vertex between its rest position and where the fixed frame would
                 // carry it, by its weight.
                 vertices[i] = Vector3.Lerp(rest[i], local.MultiplyPoint3x4(rest[i]), weights[i]);
-                workNormals[i] = Vector3.Lerp(normals[i], direction.MultiplyVector(normals[i]), weights[i]).normalized;
+                workNormals[i] = Vector3.Lerp(normals[i], normalMatrix.MultiplyVector(normals[i]), weights[i]).normalized;
             }
             mesh.vertices = vertices; mesh.normals = workNormals; mesh.RecalculateBounds();
         }

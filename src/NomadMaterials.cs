@@ -44,7 +44,7 @@ namespace HaldorWagonMod
             // canopy.
             canopySnow = SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null ? g.Leather : NomadWeather.CanopyMaterial();
             fineWood = NomadWorkbenchTexture.Create(woodPlank, out fineLengthIsU, "piece_table");
-            this.fineWood = new Material(fineWood) { name = "Nomad_NativeFineWoodBeams" };
+            fineWood = new Material(fineWood) { name = "Nomad_NativeFineWoodBeams" };
             // With no graphics device the texture generation is skipped and leather fills every
             // cloth, paper and book slot.
             if (SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null)
@@ -61,9 +61,9 @@ namespace HaldorWagonMod
                 cloth.mainTexture = WearTexture("Nomad_UsedLinen", 0);
                 rolledEnds = PlainSurface("Nomad_RolledHideEnds", Color.white);
                 rolledEnds.mainTexture = NomadRollEndsTexture.Create();
-                Color[] quiet = {new Color(.34f,.23f,.21f),new Color(.29f,.33f,.25f),new Color(.25f,.29f,.34f),new Color(.39f,.31f,.22f)};
-                books = new Material[quiet.Length];
-                for (int i=0; i<books.Length; i++) { books[i] = PlainSurface("Nomad_BookCover" + i, quiet[i]); books[i].mainTexture = Texture2D.whiteTexture; }
+                Color[] coverColors = {new Color(.34f,.23f,.21f),new Color(.29f,.33f,.25f),new Color(.25f,.29f,.34f),new Color(.39f,.31f,.22f)};
+                books = new Material[coverColors.Length];
+                for (int i=0; i<books.Length; i++) { books[i] = PlainSurface("Nomad_BookCover" + i, coverColors[i]); books[i].mainTexture = Texture2D.whiteTexture; }
             }
             LineRenderer line = cart.GetComponentsInChildren<LineRenderer>(true).FirstOrDefault(r => r.sharedMaterial);
             Material rope = line ? line.sharedMaterial : Resources.FindObjectsOfTypeAll<Material>().FirstOrDefault(m => m && m.shader &&
@@ -271,7 +271,7 @@ namespace HaldorWagonMod
             if (!shader) throw new InvalidOperationException("Opaque hide shader not available");
             Texture texture = source.HasProperty("_MainTex") ? source.GetTexture("_MainTex") : null; if (!texture)
                 return PlainSurface(name, new Color(.55f,.49f,.39f));
-            RenderTexture does = RenderTexture.active;
+            RenderTexture previous = RenderTexture.active;
             RenderTexture flat = RenderTexture.GetTemporary(512,512,0,RenderTextureFormat.ARGB32,RenderTextureReadWrite.sRGB);
             Texture2D readable=null;
             try
@@ -287,7 +287,7 @@ namespace HaldorWagonMod
                 return m;
             }
             catch { if (readable) UnityEngine.Object.Destroy(readable); throw; }
-            finally { RenderTexture.active=does; RenderTexture.ReleaseTemporary(flat); }
+            finally { RenderTexture.active=previous; RenderTexture.ReleaseTemporary(flat); }
         }
 
     }

@@ -12,8 +12,7 @@ namespace HaldorWagonMod
         {
             // Throws when no axis-aligned face with flat area is found.
             Vector3 normal = FindBottom(NomadNativeMesh.Read(source));
-            Vector3 direction = normal;
-            HaldorWagonPlugin.Log.LogDebug("Nomad tankard base normal: " + direction);
+            HaldorWagonPlugin.Log.LogDebug("Nomad tankard base normal: " + normal);
             // Rotates the found base direction onto world down.
             return Quaternion.FromToRotation(normal, Vector3.down);
         }
@@ -37,12 +36,12 @@ namespace HaldorWagonMod
                     {
                         Vector3 cross = Vector3.Cross(triangle.B.Position - triangle.A.Position,
                             triangle.C.Position - triangle.A.Position);
-                        float size = cross.magnitude * 0.5f;
+                        float triangleArea = cross.magnitude * 0.5f;
                         Vector3 point = (triangle.A.Position + triangle.B.Position + triangle.C.Position) / 3f;
                         // Facing means within about 20 degrees (dot over 0.94); near means within
                         // 8% of the extent from that face of the bounds.
-                        if (size > 0f && Vector3.Dot(cross.normalized, candidate) > 0.94f
-                            && Mathf.Abs(point[axis] - end) < bounds.size[axis] * 0.08f) area += size;
+                        if (triangleArea > 0f && Vector3.Dot(cross.normalized, candidate) > 0.94f
+                            && Mathf.Abs(point[axis] - end) < bounds.size[axis] * 0.08f) area += triangleArea;
                     }
                     if (area > largest) { largest = area; normal = candidate; }
                 }

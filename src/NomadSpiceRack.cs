@@ -15,7 +15,7 @@ namespace HaldorWagonMod
             List<GameObject> outputs = new List<GameObject>(); List<int> stages = new List<int>();
             try
             {
-                GameObject source = ExpeditionGeometry.Find(new[] { "cauldron_ext1_spice" });
+                GameObject source = ExpeditionGeometry.Find("cauldron_ext1_spice");
                 if (source == null) throw new InvalidOperationException("cauldron_ext1_spice was not found");
                 List<NomadTriangle> triangles = NomadNativeMesh.Read(source, false);
                 Bounds full = NomadNativeMesh.Bounds(triangles);
@@ -37,14 +37,14 @@ namespace HaldorWagonMod
                 float cut = rail.Bounds.min.y - 0.015f;
                 List<NomadSpiceStrand> strands = NomadSpiceStrands.Split(islands.Where(q => q != rail).SelectMany(q => q.Triangles), cut, axis);
                 if (strands.Count == 0) throw new InvalidOperationException("native rack has no isolated hangings");
-                Bounds source_hangings = NomadNativeMesh.Bounds(strands.SelectMany(q => q.Triangles));
+                Bounds hangingBounds = NomadNativeMesh.Bounds(strands.SelectMany(q => q.Triangles));
                 // Mounts must hold at least two entries. Index 0 and the last index, and later
                 // lower + 1, assume this.
-                float distribution = Vector3.Distance(ExpeditionStructure.V(mounts[0].anchor), ExpeditionStructure.V(mounts[mounts.Length - 1].anchor)) + 0.35f;
+                float mountSpan = Vector3.Distance(ExpeditionStructure.V(mounts[0].anchor), ExpeditionStructure.V(mounts[mounts.Length - 1].anchor)) + 0.35f;
                 // The scale never enlarges the model. It shrinks the hangings to fit the mount
                 // span plus 0.35, and keeps their drop within 0.92 below the cut.
-                float scale = Mathf.Min(1f, distribution / Mathf.Max(0.1f, source_hangings.size[axis]),
-                    0.92f / Mathf.Max(0.1f, cut - source_hangings.min.y));
+                float scale = Mathf.Min(1f, mountSpan / Mathf.Max(0.1f, hangingBounds.size[axis]),
+                    0.92f / Mathf.Max(0.1f, cut - hangingBounds.min.y));
                 for (int index = 0; index < strands.Count; index++)
                 {
                     NomadSpiceStrand strand = strands[index];
@@ -111,12 +111,12 @@ namespace HaldorWagonMod
             Func<float, int> nearest = x => Enumerable.Range(0, threads.Count).OrderBy(i => Mathf.Abs(threads[i] - x)).First();
             foreach (NomadMeshIsland island in upper)
             {
-                int[] hooks_here = island.Triangles.SelectMany(t => t.Vertices).Where(v => v.Position.y >= cut - .002f).Select(v => nearest(v.Position[axis])).Distinct().ToArray();
+                int[] touchedHooks = island.Triangles.SelectMany(t => t.Vertices).Where(v => v.Position.y >= cut - .002f).Select(v => nearest(v.Position[axis])).Distinct().ToArray();
                 // An island touching several hooks is split per triangle by centroid. Any other
                 // island goes whole to its hook, or to the hook nearest its centre.
-                if (hooks_here.Length > 1) { // a shared horizontal bar between hangings
+                if (touchedHooks.Length > 1) { // a shared horizontal bar between hangings
                     foreach (NomadTriangle t in island.Triangles) result[nearest((t.A.Position[axis] + t.B.Position[axis] + t.C.Position[axis]) / 3f)].Triangles.Add(t);
-                } else { int i = hooks_here.Length == 1 ? hooks_here[0] : nearest(island.Bounds.center[axis]); result[i].Triangles.AddRange(island.Triangles); }
+                } else { int i = touchedHooks.Length == 1 ? touchedHooks[0] : nearest(island.Bounds.center[axis]); result[i].Triangles.AddRange(island.Triangles); }
             }
             // Strands 15 cm tall or less are discarded, so the result can be empty even when
             // threads exist.

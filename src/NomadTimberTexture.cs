@@ -35,34 +35,34 @@ namespace HaldorWagonMod
                         foreach (var patch in upper) {
                             // A patch may mix materials; only the material covering the most
                             // triangles defines the board and its UV rectangle.
-                            var material = patch.Triangles.GroupBy(t => t.Material)
+                            var group = patch.Triangles.GroupBy(t => t.Material)
                                 .OrderByDescending(g => g.Count()).First();
-                            var vertices = material.SelectMany(t => t.Vertices).ToArray();
+                            var vertices = group.SelectMany(t => t.Vertices).ToArray();
                             float u0 = vertices.Min(v => v.UV.x), u1 = vertices.Max(v => v.UV.x);
                             float v0 = vertices.Min(v => v.UV.y), v1 = vertices.Max(v => v.UV.y);
                             // UV spans under 0.01 in either direction are degenerate and would
                             // crop to almost nothing.
                             if (u1 - u0 < 0.01f || v1 - v0 < 0.01f) continue;
-                            string key = material.Key.name + ":" + u0.ToString("F4") + ":" + u1.ToString("F4") + ":" +
+                            string key = group.Key.name + ":" + u0.ToString("F4") + ":" + u1.ToString("F4") + ":" +
                                 v0.ToString("F4") + ":" + v1.ToString("F4");
                             // Both floor prefabs can share the same atlas region; the name plus
                             // four-decimal UV bounds key keeps each region once.
                             if (!added.Add(key)) continue;
                             // Board length runs along whichever of x or z the patch is longer in.
                             int axis = patch.Bounds.size.x > patch.Bounds.size.z ? 0 : 2;
-                            float position = vertices.Average(v => v.Position[axis]);
-                            float u = vertices.Average(v => v.UV.x), vv = vertices.Average(v => v.UV.y);
+                            float average = vertices.Average(v => v.Position[axis]);
+                            float meanU = vertices.Average(v => v.UV.x), meanV = vertices.Average(v => v.UV.y);
                             // Covariance of position along the length axis with each UV channel;
                             // whichever channel changes most with length is the texture's length
                             // direction.
-                            float lu = 0f, lv = 0f;
+                            float scoreU = 0f, scoreV = 0f;
                             foreach (var v in vertices) {
-                                lu += (v.Position[axis] - position) * (v.UV.x - u);
-                                lv += (v.Position[axis] - position) * (v.UV.y - vv);
+                                scoreU += (v.Position[axis] - average) * (v.UV.x - meanU);
+                                scoreV += (v.Position[axis] - average) * (v.UV.y - meanV);
                             }
-                            planks.Add(new Plank { Material = material.Key,
+                            planks.Add(new Plank { Material = group.Key,
                                 UV = new Rect(u0, v0, u1 - u0, v1 - v0),
-                                LengthIsU = Mathf.Abs(lu) > Mathf.Abs(lv) });
+                                LengthIsU = Mathf.Abs(scoreU) > Mathf.Abs(scoreV) });
                         }
                     } catch (Exception ex) { HaldorWagonPlugin.Log.LogWarning(
                         "Nomad floor-board atlas " + prefab + ": " + ex.Message); }
@@ -80,8 +80,8 @@ namespace HaldorWagonMod
                 try { source = NomadMaterials.RigidMaterial(plank.Material);
                     // Shrinking the rectangle by 2.5% on each side keeps neighbouring atlas boards
                     // from bleeding in at the edges.
-                    var u = plank.UV; u = new Rect(u.x + u.width * 0.025f, u.y + u.height * 0.025f,
-                        u.width * .95f, u.height * .95f);
+                    var rect = plank.UV; rect = new Rect(rect.x + rect.width * 0.025f, rect.y + rect.height * 0.025f,
+                        rect.width * .95f, rect.height * .95f);
                     // Read the source UV scale/offset immediately before each crop.
                     foreach (string p in new[] { "_MainTex", "_BumpMap", "_MetallicGlossMap", "_MetalTex" })
                         if (source.HasProperty(p) && source.GetTexture(p) != null) {
@@ -90,7 +90,7 @@ namespace HaldorWagonMod
                             // them twice.
                             Vector2 s = source.GetTextureScale(p), o = source.GetTextureOffset(p);
                             source.SetTexture(p, NomadWoodTexture.Crop(source.GetTexture(p), new Rect(
-                                u.x * s.x + o.x, u.y * s.y + o.y, u.width * s.x, u.height * s.y),
+                                rect.x * s.x + o.x, rect.y * s.y + o.y, rect.width * s.x, rect.height * s.y),
                                 p != "_MainTex", "Nomad_FloorPlank" + index + p));
                             source.SetTextureScale(p, Vector2.one); source.SetTextureOffset(p, Vector2.zero); }
                 } catch (Exception ex) { source = fallback; plank.LengthIsU = false;

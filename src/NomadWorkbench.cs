@@ -37,18 +37,18 @@ namespace HaldorWagonMod
             root.AddComponent<ExpeditionUse>().Kind = ExpeditionUse.Action.Workbench;
             // Copy the native workbench's effect areas so the mobile station
             // provides the same area effects as the vanilla one.
-            foreach (var native_area in native.GetComponentsInChildren<EffectArea>(true))
+            foreach (var nativeArea in native.GetComponentsInChildren<EffectArea>(true))
             {
-                var source_collider = native_area.GetComponent<SphereCollider>(); if (source_collider == null) continue;
-                var area = ExpeditionGeometry.New(root.transform, "NativeWorkbenchArea"); area.layer = native_area.gameObject.layer;
+                var sourceCollider = nativeArea.GetComponent<SphereCollider>(); if (sourceCollider == null) continue;
+                var area = ExpeditionGeometry.New(root.transform, "NativeWorkbenchArea"); area.layer = nativeArea.gameObject.layer;
                 // Positions are taken relative to the workbench root, so the areas keep their
                 // offsets from the station.
-                area.transform.localPosition = native.transform.InverseTransformPoint(native_area.transform.position);
+                area.transform.localPosition = native.transform.InverseTransformPoint(nativeArea.transform.position);
                 // lossyScale becomes a local scale, which is exact only while the wagon root has
                 // unit scale.
-                area.transform.localScale = native_area.transform.lossyScale;
-                var collider = area.AddComponent<SphereCollider>(); collider.isTrigger = true; collider.center = source_collider.center; collider.radius = source_collider.radius;
-                var effect = area.AddComponent<EffectArea>(); effect.m_type = native_area.m_type; effect.m_statusEffect = native_area.m_statusEffect; effect.m_playerOnly = native_area.m_playerOnly;
+                area.transform.localScale = nativeArea.transform.lossyScale;
+                var collider = area.AddComponent<SphereCollider>(); collider.isTrigger = true; collider.center = sourceCollider.center; collider.radius = sourceCollider.radius;
+                var effect = area.AddComponent<EffectArea>(); effect.m_type = nativeArea.m_type; effect.m_statusEffect = nativeArea.m_statusEffect; effect.m_playerOnly = nativeArea.m_playerOnly;
                 // Only the first copied sphere becomes the station's effect-area collider.
                 if (station.m_effectAreaCollider == null) station.m_effectAreaCollider = collider;
             }

@@ -11,8 +11,8 @@ namespace HaldorWagonMod
         {
             // Only the first readable mesh named LoxWagon_Body is used; if none qualifies, the
             // method throws after the loop.
-            var renderers = wagon.transform.Find("HaldorWagonVisual").GetComponentsInChildren<MeshFilter>(true);
-            foreach (var filter in renderers)
+            var filters = wagon.transform.Find("HaldorWagonVisual").GetComponentsInChildren<MeshFilter>(true);
+            foreach (var filter in filters)
             {
                 if (filter.sharedMesh == null || !filter.sharedMesh.isReadable || filter.sharedMesh.name != "LoxWagon_Body") continue;
                 var source = filter.sharedMesh;
@@ -47,8 +47,7 @@ namespace HaldorWagonMod
                 var changed = source.vertices;
                 // Vertices shared by several triangles are moved once; Distinct stops a second
                 // 0.51 rise being applied to the same vertex.
-                var allBenchVertices = groups.SelectMany(a => a).Distinct().ToArray();
-                var benchVertices = allBenchVertices;
+                var benchVertices = groups.SelectMany(a => a).Distinct().ToArray();
                 Bounds collisionBounds = default(Bounds);
                 bool first = true;
                 foreach (var vertex in benchVertices)
@@ -74,7 +73,7 @@ namespace HaldorWagonMod
                 var rise = new GameObject("RaisedFrontBench"); rise.transform.SetParent(filter.transform, false); rise.layer = filter.gameObject.layer;
                 rise.AddComponent<MeshFilter>().sharedMesh = bench;
                 rise.AddComponent<MeshRenderer>().sharedMaterials = filter.GetComponent<MeshRenderer>().sharedMaterials;
-                var colliion = rise.AddComponent<BoxCollider>(); colliion.center = collisionBounds.center; colliion.size = collisionBounds.size; colliion.isTrigger = false;
+                var collider = rise.AddComponent<BoxCollider>(); collider.center = collisionBounds.center; collider.size = collisionBounds.size; collider.isTrigger = false;
                 HaldorWagonPlugin.Log.LogDebug($"Front bench sitting board raised 0.51m; seat anchors and foot platform retained; triangles={selected}");
                 return;
             }

@@ -17,13 +17,13 @@ namespace HaldorWagonMod
         internal static float InteriorFloor(float x)
         {
             x = Mathf.Abs(x);
-            var x_values = new[] { 0f, 0.5044f, 1.0087f, 1.3835f, 1.6927f };
-            var floor_values = new[] { 1.91f, 1.995f, 2.245f, 2.605f, 3.065f };
-            for (int i = 1; i < x_values.Length; i++)
+            var xValues = new[] { 0f, 0.5044f, 1.0087f, 1.3835f, 1.6927f };
+            var floorValues = new[] { 1.91f, 1.995f, 2.245f, 2.605f, 3.065f };
+            for (int i = 1; i < xValues.Length; i++)
             {
-                if (x <= x_values[i]) return Mathf.Lerp(floor_values[i - 1], floor_values[i], (x - x_values[i - 1]) / (x_values[i] - x_values[i - 1]));
+                if (x <= xValues[i]) return Mathf.Lerp(floorValues[i - 1], floorValues[i], (x - xValues[i - 1]) / (xValues[i] - xValues[i - 1]));
             }
-            return floor_values[floor_values.Length - 1] + (x - x_values[x_values.Length - 1]) * 2f;
+            return floorValues[floorValues.Length - 1] + (x - xValues[xValues.Length - 1]) * 2f;
         }
 
         internal static void Build(GameObject wagon, GameObject vanillaCart)
@@ -41,7 +41,7 @@ namespace HaldorWagonMod
             int placed = 0;
             try
             {
-                for (int i = 0; i < 7; i++)
+                for (int i = 0; i < thresholds.Length; i++)
                 {
                     var stage = new GameObject("CargoAt" + thresholds[i] + "Percent"); stage.transform.SetParent(root.transform, false);
                     stage.SetActive(false); stages[i] = stage.transform;
@@ -100,7 +100,7 @@ namespace HaldorWagonMod
 
         private static Model Read(GameObject source)
         {
-            var r = new Model { Name = source.name };
+            var model = new Model { Name = source.name };
             foreach (var f in source.GetComponentsInChildren<MeshFilter>(true))
             {
                 var rend = f.GetComponent<MeshRenderer>();
@@ -108,14 +108,14 @@ namespace HaldorWagonMod
                 // This matrix is relative to the source root, so the cart's own world placement
                 // drops out.
                 var matrix = source.transform.worldToLocalMatrix * f.transform.localToWorldMatrix;
-                r.Parts.Add(new MeshPart { Mesh = f.sharedMesh, Materials = rend.sharedMaterials, Matrix = matrix });
+                model.Parts.Add(new MeshPart { Mesh = f.sharedMesh, Materials = rend.sharedMaterials, Matrix = matrix });
                 var b = f.sharedMesh.bounds;
                 for (int x = -1; x <= 1; x += 2) for (int y = -1; y <= 1; y += 2) for (int z = -1; z <= 1; z += 2)
-                        r.Corners.Add(matrix.MultiplyPoint3x4(b.center + Vector3.Scale(b.extents, new Vector3(x, y, z))));
+                        model.Corners.Add(matrix.MultiplyPoint3x4(b.center + Vector3.Scale(b.extents, new Vector3(x, y, z))));
             }
             // A model with no renderable mesh would leave no bounds for sizing, so it is rejected.
-            if (r.Corners.Count == 0) throw new Exception("No mesh for cargo " + source.name);
-            return r;
+            if (model.Corners.Count == 0) throw new Exception("No mesh for cargo " + source.name);
+            return model;
         }
 
         private static void BuildTarp(Transform parent)
@@ -157,8 +157,8 @@ namespace HaldorWagonMod
                     var across = vertices[strip * pointsPerStrip + Mathf.Min(pointsPerStrip - 1, point + 1)] - vertices[strip * pointsPerStrip + Mathf.Max(0, point - 1)];
                     // Cross of the along and across tangents; with both windings drawn the
                     // lighting follows this normal direction only.
-                    var along = Vector3.Cross(vertices[Mathf.Min(stripCount - 1, strip + 1) * pointsPerStrip + point] - vertices[Mathf.Max(0, strip - 1) * pointsPerStrip + point], across);
-                    normals[index] = along.normalized;
+                    var normal = Vector3.Cross(vertices[Mathf.Min(stripCount - 1, strip + 1) * pointsPerStrip + point] - vertices[Mathf.Max(0, strip - 1) * pointsPerStrip + point], across);
+                    normals[index] = normal.normalized;
                 }
             mesh.normals = normals; mesh.RecalculateBounds();
             // Falls back to the legacy diffuse shader when Standard is not found.

@@ -39,8 +39,8 @@ internal static class WagonInventoryRange
         // Subtracting 0.1 keeps the open check just inside the auto-close radius, so a container
         // that was allowed to open is not closed again on the next frame at the boundary. Clamped
         // so a tiny radius never goes negative.
-        var auto = Mathf.Max(0f, (float)CloseDistance.GetValue(InventoryGui.instance) - 0.1f);
-        return Distance(container, user.transform.position) <= auto;
+        var limit = Mathf.Max(0f, (float)CloseDistance.GetValue(InventoryGui.instance) - 0.1f);
+        return Distance(container, user.transform.position) <= limit;
     }
 
     /// <summary>

@@ -234,7 +234,7 @@ namespace HaldorWagonMod
             // Accepts only a flat rug: at least 0.2 in x and z, at most 1.0 thick. Anything else
             // throws, so Build moves on to the next rug.
             if (b.size.x < 0.2f || b.size.z < 0.2f || b.size.y > 1.0f) throw new Exception("Unexpected rug orientation/thickness " + b);
-            Vector3[] cv = cover.vertices; Vector3[] cn = cover.normals;
+            Vector3[] cv = cover.vertices;
             var surfaces = new List<Surface>();
             PrepareSurface(cv);
             // Scales so the rug's larger horizontal side becomes 3.75. For example, a 2.5-wide rug
@@ -257,8 +257,8 @@ namespace HaldorWagonMod
                     int[] ti = mesh.GetTriangles(s);
                     for (int t = 0; t < ti.Length; t += 3)
                     {
-                        int a = ti[t], bIndex = ti[t + 1], cIndex = ti[t + 2];
-                        Vector3 va = part.ToRug.MultiplyPoint3x4(v[a]), vb = part.ToRug.MultiplyPoint3x4(v[bIndex]), vc = part.ToRug.MultiplyPoint3x4(v[cIndex]);
+                        int aIndex = ti[t], bIndex = ti[t + 1], cIndex = ti[t + 2];
+                        Vector3 va = part.ToRug.MultiplyPoint3x4(v[aIndex]), vb = part.ToRug.MultiplyPoint3x4(v[bIndex]), vc = part.ToRug.MultiplyPoint3x4(v[cIndex]);
                         float longest = Mathf.Max(Vector3.Distance(va, vb), Vector3.Distance(va, vc), Vector3.Distance(vb, vc));
                         // Subdivides so scaled edges are about 0.13 long, from 1 to 48 steps. A
                         // 0.5 edge at scale 1.5 gives ceil(5.77) = 6.
@@ -269,8 +269,8 @@ namespace HaldorWagonMod
                             float wb = (float)i / steps, wc = (float)j / steps, wa = 1 - wb - wc;
                             Vector3 p = va * wa + vb * wb + vc * wc;
                             Vector2 local = new Vector2(p.x - b.center.x, p.z - b.center.z) * meshScale;
-                            float a0 = angles[layer] * Mathf.Deg2Rad;
-                            Vector2 l = new Vector2(local.x * Mathf.Cos(a0) - local.y * Mathf.Sin(a0), local.x * Mathf.Sin(a0) + local.y * Mathf.Cos(a0)) + shifts[layer];
+                            float angle = angles[layer] * Mathf.Deg2Rad;
+                            Vector2 l = new Vector2(local.x * Mathf.Cos(angle) - local.y * Mathf.Sin(angle), local.x * Mathf.Sin(angle) + local.y * Mathf.Cos(angle)) + shifts[layer];
                             Vector3 pos, nrm; Drape(cv, l.x, l.y, out pos, out nrm);
                             // Rug relief up to 0.30 is scaled, then raised by 0.014 plus 0.009 per
                             // layer, so later hides sit above earlier ones. The first argument
@@ -281,8 +281,8 @@ namespace HaldorWagonMod
                             map[i * 100 + j] = tv.Count;
                             tv.Add(pos + nrm * height);
                             tn.Add(nrm);
-                            tu.Add(u[a] * wa + u[bIndex] * wb + u[cIndex] * wc);
-                            tc.Add(c.Length == v.Length ? c[a] * wa + c[bIndex] * wb + c[cIndex] * wc : Color.white);
+                            tu.Add(u[aIndex] * wa + u[bIndex] * wb + u[cIndex] * wc);
+                            tc.Add(c.Length == v.Length ? c[aIndex] * wa + c[bIndex] * wb + c[cIndex] * wc : Color.white);
                         }
                         for (int i = 0; i < steps; i++) for (int j = 0; j < steps - i; j++)
                         {
@@ -313,13 +313,13 @@ namespace HaldorWagonMod
         // minimum, rising back to the full height a short distance away.
         private static float CompressedHeight(float v, float height)
         {
-            float cd = 100f;
+            float bandDistance = 100f;
             // Bands sit at cover rows 3, 17, 32 and 45 of 48. The distance is converted to length
             // using the 4.59 cover length.
-            foreach (int band in new[] { 3, 17, 32, 45 }) cd = Mathf.Min(cd, Mathf.Abs(v - band / 48f) * 4.59f);
+            foreach (int band in new[] { 3, 17, 32, 45 }) bandDistance = Mathf.Min(bandDistance, Mathf.Abs(v - band / 48f) * 4.59f);
             // Within 0.04 of a band the height is 0.004. It reaches full height at 0.13. At 0.085
             // it is halfway.
-            return Mathf.Lerp(0.004f, height, Mathf.Clamp01((cd - 0.04f) / 0.09f));
+            return Mathf.Lerp(0.004f, height, Mathf.Clamp01((bandDistance - 0.04f) / 0.09f));
         }
 
         private static Surface[] MaterialShells(Mesh cover, GameObject[] rugs)
@@ -336,20 +336,20 @@ namespace HaldorWagonMod
                 // Also matches instance names such as "rug_fur (Instance)".
                 Material source = materials.FirstOrDefault(m => m.name == name || m.name.StartsWith(name + " ("));
                 if (source == null) { HaldorWagonPlugin.Log.LogWarning("Lox hide layer not found: " + name); continue; }
-                for (int attempt = 0; attempt < 4; attempt++)
+                for (int hide = 0; hide < 4; hide++)
                 {
                     var v = new List<Vector3>(); var n = new List<Vector3>(); var u = new List<Vector2>(); var tri = new List<int>();
-                    float a = angles[attempt] * Mathf.Deg2Rad;
+                    float angle = angles[hide] * Mathf.Deg2Rad;
                     // 33 by 33 vertices give a 32 by 32 quad sheet spanning 3.75, matching the
                     // warped hide size.
                     for (int r = 0; r <= 32; r++) for (int c = 0; c <= 32; c++)
                     {
                         float uu = c / 32f, vv = r / 32f;
                         Vector2 o = new Vector2(uu - .5f, vv - .5f) * 3.75f;
-                        Vector2 l = new Vector2(o.x * Mathf.Cos(a) - o.y * Mathf.Sin(a), o.x * Mathf.Sin(a) + o.y * Mathf.Cos(a)) + shifts[attempt];
+                        Vector2 l = new Vector2(o.x * Mathf.Cos(angle) - o.y * Mathf.Sin(angle), o.x * Mathf.Sin(angle) + o.y * Mathf.Cos(angle)) + shifts[hide];
                         Vector3 p, nn; Drape(cv, l.x, l.y, out p, out nn);
                         // The base layer sits 0.025 out, the second 0.075, plus 0.009 per hide.
-                        float height = CompressedHeight((p.z + 1.73f) / 4.59f, (name == "rug_fur" ? 0.025f : 0.075f) + attempt * 0.009f);
+                        float height = CompressedHeight((p.z + 1.73f) / 4.59f, (name == "rug_fur" ? 0.025f : 0.075f) + hide * 0.009f);
                         v.Add(p + nn * height); n.Add(nn); u.Add(new Vector2(uu, vv));
                         if (c < 32 && r < 32)
                         {
@@ -359,7 +359,7 @@ namespace HaldorWagonMod
                             tri.AddRange(new[] { i, i + 33, i + 1, i + 1, i + 33, i + 34, i + 1, i + 33, i, i + 34, i + 33, i + 1 });
                         }
                     }
-                    Mesh fur = new Mesh { name = "LoxWagon_RugMaterial_" + name + "_" + attempt };
+                    Mesh fur = new Mesh { name = "LoxWagon_RugMaterial_" + name + "_" + hide };
                     fur.SetVertices(v); fur.SetNormals(n); fur.SetUVs(0, u); fur.SetTriangles(tri, 0); fur.colors = Enumerable.Repeat(Color.white, v.Count).ToArray(); fur.RecalculateTangents(); fur.RecalculateBounds();
                     surfaces.Add(new Surface { Mesh = fur, Materials = new[] { new Material(source) } });
                 }

@@ -63,14 +63,14 @@ namespace HaldorWagonMod
                     int kind = tire ? 0 : spoke ? 1 : 2;
                     for (int corner = 0; corner < 3; corner++)
                     {
-                        int old_i = old[tri + corner];
+                        int oldIndex = old[tri + corner];
                         // A vertex shared by triangles of different kinds gets one copy per kind,
                         // since tire, spoke and rim vertices move differently; 3 kinds per index
                         // keep keys distinct.
-                        long key = old_i * 3L + kind;
+                        long key = oldIndex * 3L + kind;
                         if (!seen.TryGetValue(key, out int i))
                         {
-                            Vector3 p = points[old_i];
+                            Vector3 p = points[oldIndex];
                             if (!tire)
                             {
                                 // Rim and hub widen 2.2x about the part centre, spokes only 1.5x;
@@ -93,8 +93,8 @@ namespace HaldorWagonMod
                             // Points are in wagon space; converted back to the filter's space and
                             // made relative to the wheel pivot.
                             vertices.Add(filter.InverseTransformPoint(wagon.TransformPoint(p))-pivot);
-                            uvs.Add(oldUvs.Length>old_i?oldUvs[old_i]:Vector2.zero);
-                            colors.Add(oldColors.Length>old_i?oldColors[old_i]:Color.white);
+                            uvs.Add(oldUvs.Length>oldIndex?oldUvs[oldIndex]:Vector2.zero);
+                            colors.Add(oldColors.Length>oldIndex?oldColors[oldIndex]:Color.white);
                         }
                         tris.Add(i);
                     }
@@ -139,7 +139,7 @@ namespace HaldorWagonMod
                 // A wheel component sits at axle height 1, |z| near 2, |x| beyond 1.34, at most 2
                 // tall; index = (front?2:0)+(right?1:0). Each wheel must yield exactly two
                 // components.
-                if(Mathf.Abs(p.y-1f)<.02f&&Mathf.Abs(Mathf.Abs(p.z)-2f)<.02f&&Mathf.Abs(p.x)>1.34f&&b.min.y>=-.01f&&b.max.y<=2.01f&&b.size.x<.6f&&b.size.z<=2.01f){int tire=(p.z>0?2:0)+(p.x>0?1:0);kind[item.Key]=tire+1;hubs[tire]++;}
+                if(Mathf.Abs(p.y-1f)<.02f&&Mathf.Abs(Mathf.Abs(p.z)-2f)<.02f&&Mathf.Abs(p.x)>1.34f&&b.min.y>=-.01f&&b.max.y<=2.01f&&b.size.x<.6f&&b.size.z<=2.01f){int wheel=(p.z>0?2:0)+(p.x>0?1:0);kind[item.Key]=wheel+1;hubs[wheel]++;}
                 else if(b.min.z<-6&&b.max.z<-2.4f&&b.size.x<.3f)kind[item.Key]=5;
                 else if(Mathf.Abs(p.z+2)<.1f&&b.size.x>2.5f&&b.size.y<.3f&&b.size.z<.4f)kind[item.Key]=6;}
             if(hubs.Any(c=>c!=2)) throw new Exception("Wheel/hub component validation failed; original mesh retained.");
@@ -165,7 +165,7 @@ namespace HaldorWagonMod
                 for(int sm=0;sm<tris.Length;sm++){var selected=new List<int>();
                     // Each copy keeps all vertices but only triangles of its own kind, with bounds
                     // from the used vertices.
-                    for(int tri=0;tri<tris[sm].Length;tri+=3){kind.TryGetValue(Find(parent,tris[sm][tri]),out int k); if(k==part){for(int c=0;c<3;c++){int old_i=tris[sm][tri+c];selected.Add(old_i);if(!any){bb=new Bounds(newV[old_i],Vector3.zero);any=true;}else bb.Encapsulate(newV[old_i]);}}}
+                    for(int tri=0;tri<tris[sm].Length;tri+=3){kind.TryGetValue(Find(parent,tris[sm][tri]),out int k); if(k==part){for(int c=0;c<3;c++){int oldIndex=tris[sm][tri+c];selected.Add(oldIndex);if(!any){bb=new Bounds(newV[oldIndex],Vector3.zero);any=true;}else bb.Encapsulate(newV[oldIndex]);}}}
                     copy.SetTriangles(selected.ToArray(),sm,false);}
                 if(!any) throw new Exception("Empty visual mesh part.");
                 copy.bounds=bb;
