@@ -34,7 +34,7 @@ internal static class ExpeditionDonors
             .Where(r => (r is MeshRenderer || r is SkinnedMeshRenderer) && r.sharedMaterials.Any(IsSurface)
             && !wear.Any(n => r == n.m_snow || r == n.m_snowWorn || r == n.m_snowBroken
                 || (!Under(r.transform, n.m_new) && (Under(r.transform, n.m_worn) || Under(r.transform, n.m_broken) || Under(r.transform, n.m_wet))))
-            && !(!includeOpen && containers.Any(c => Under(r.transform, c.m_open) && !Under(r.transform, c.m_closed)))
+            && (includeOpen || !containers.Any(c => Under(r.transform, c.m_open) && !Under(r.transform, c.m_closed)))
             && (!bannerOnly || r.sharedMaterials.Any(m => IsSurface(m)
                 && (m.name.IndexOf("banner", StringComparison.OrdinalIgnoreCase) >= 0 || m.shader.name.IndexOf("cloth", StringComparison.OrdinalIgnoreCase) >= 0)))
         ).ToArray();
@@ -74,8 +74,7 @@ internal static class ExpeditionDonors
                 if (skinned != null)
                 {
                     if (skinned.sharedMesh == null) continue;
-                    Mesh baked = new() { name = name + "_StaticPose" };
-                    mesh = baked;
+                    mesh = new Mesh { name = name + "_StaticPose" };
                     transient.Add(mesh);
                     skinned.BakeMesh(mesh);
                     mesh.RecalculateBounds();

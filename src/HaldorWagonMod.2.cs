@@ -329,11 +329,11 @@ namespace HaldorWagonMod
                 // The tangent uses a central difference, and falls back to a one-sided difference
                 // at the two ends of the path.
                 Vector3 tangent=(path[Mathf.Min(i+1,path.Count-1)]-path[Mathf.Max(i-1,0)]).normalized;
-                Vector3 raw=Vector3.Cross(tangent, Vector3.forward); Vector3 u=raw.normalized;
+                Vector3 u=Vector3.Cross(tangent, Vector3.forward).normalized;
                 // If the tangent is almost parallel to forward, the cross product collapses, so up
                 // is used as the reference axis instead.
-                if (u.sqrMagnitude<.01f){raw=Vector3.Cross(tangent,Vector3.up);u=raw.normalized;}
-                raw=Vector3.Cross(tangent,u); Vector3 v=raw.normalized;
+                if (u.sqrMagnitude<.01f) u=Vector3.Cross(tangent,Vector3.up).normalized;
+                Vector3 v=Vector3.Cross(tangent,u).normalized;
                 for (int s=0;s<sides;s++){
                     float a=s*Mathf.PI*2/sides;
                     vertices.Add(path[i]+radius*(u*Mathf.Cos(a)+v*Mathf.Sin(a)));

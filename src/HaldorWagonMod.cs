@@ -110,7 +110,7 @@ internal sealed class ExpeditionGeometry
 					// Each ring holds 11 vertices (segments 0..10, the last repeating the first
 					// position so the U seam can wrap to 1), so the matching vertex on the
 					// previous ring is 11 back.
-					int current = i * 11 + segment, previous = current - 10 - 1;
+					int current = i * 11 + segment, previous = current - 11;
 					triangles.AddRange(new[] { previous, current, previous + 1, previous + 1, current, current + 1 });
 				}
 			}
@@ -121,7 +121,7 @@ internal sealed class ExpeditionGeometry
 			// and the fan over segments 1..8 closes the end without adding vertices; the two caps
 			// use opposite winding so both face outward.
 			int center = cap * (path.Length - 1) * 11;
-			for (int segment = 1; segment < 10 - 1; segment++)
+			for (int segment = 1; segment < 9; segment++)
 				if (cap == 0) triangles.AddRange(new[] { center, center + segment + 1, center + segment });
 				else triangles.AddRange(new[] { center, center + segment, center + segment + 1 });
 		}

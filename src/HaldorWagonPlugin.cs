@@ -140,7 +140,7 @@ public sealed class HaldorWagonPlugin : BaseUnityPlugin
 		visual.AddComponent<MeshRenderer>().sharedMaterials = model.GetComponent<MeshRenderer>().sharedMaterials;
 	}
 
-	// Hand-ons from the game's cart to the wagon's controller.
+	// The game's cart hands these calls on to the wagon's controller.
 	[HarmonyPatch(typeof(Vagon), nameof(Vagon.Interact))]
 	private static class UseWagon
 	{

@@ -52,8 +52,8 @@ namespace HaldorWagonMod
                 initialized = true;
                 lastPosition = parentPoint;
                 lastVelocity = velocity;
-                acceleration = speed = Vector2.zero;
-                angle = speed;
+                acceleration = Vector3.zero;
+                angle = speed = Vector2.zero;
                 lift = liftSpeed = 0f;
                 transform.localRotation = rotation;
                 transform.localPosition = rest;

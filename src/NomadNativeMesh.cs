@@ -35,8 +35,7 @@ namespace HaldorWagonMod
                     // Maps renderer space into source space; the inverse transpose is used for
                     // normals so non-uniform scale keeps them perpendicular.
                     Matrix4x4 toNomad = source.transform.worldToLocalMatrix * renderer.transform.localToWorldMatrix;
-                    Matrix4x4 fromNomad = toNomad.inverse;
-                    Matrix4x4 normalMatrix = fromNomad.transpose;
+                    Matrix4x4 normalMatrix = toNomad.inverse.transpose;
                     // Shared across attribute reads so each native vertex stream is fetched once
                     // per mesh.
                     Dictionary<int, byte[]> nativeBuffers = new Dictionary<int, byte[]>();

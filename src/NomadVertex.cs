@@ -16,8 +16,7 @@ namespace HaldorWagonMod
         internal static NomadVertex Lerp(NomadVertex a, NomadVertex b, float t)
         {
             var v = new NomadVertex { Position = Vector3.Lerp(a.Position, b.Position, t) };
-            Vector3 normal = Vector3.Lerp(a.Normal, b.Normal, t);
-            v.Normal = normal.normalized;
+            v.Normal = Vector3.Lerp(a.Normal, b.Normal, t).normalized;
             v.UV = Vector2.Lerp(a.UV, b.UV, t);
             v.UV2 = Vector2.Lerp(a.UV2, b.UV2, t);
             v.Color = Color.Lerp(a.Color, b.Color, t);

@@ -40,8 +40,7 @@ namespace HaldorWagonMod
                 var wear = obj == null ? null : obj.GetComponent<WearNTear>();
                 if (wear != null && wear.m_snow != null && wear.m_snow.sharedMaterial != null) {
                     // The copy is renamed so Gather can spot canopy snow renderers by name.
-                    var borrowed = new Material(wear.m_snow.sharedMaterial) { name = "Nomad_NativeCanopySnow" };
-                    return borrowed;
+                    return new Material(wear.m_snow.sharedMaterial) { name = "Nomad_NativeCanopySnow" };
                 }
             }
             var fallback = new Material(Shader.Find("Custom/StaticRock") ?? Shader.Find("Standard")) { name = "Nomad_CanopySnowFallback" };

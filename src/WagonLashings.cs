@@ -35,8 +35,7 @@ internal static class WagonLashings
             return;
         }
         // The clone is owned by this mod, so changes to it never touch the vanilla asset.
-        var copy = new Material(vanilla) { name = "LoxWagon_NativeRope" };
-        material = copy;
+        material = new Material(vanilla) { name = "LoxWagon_NativeRope" };
         HaldorWagonPlugin.Log.LogDebug($"Lashings: cloned complete vanilla material {vanilla.name} shader={vanilla.shader.name}");
     }
 

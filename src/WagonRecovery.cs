@@ -74,8 +74,7 @@ public sealed class WagonRecovery : MonoBehaviour
         if (player == null || player.IsDead() || view == null || !view.IsValid() ||
             view.GetZDO().GetOwner() != sender || !Near(player)) return;
         nextRecovery = Time.time + 1.0f;
-        var result = TryRecover();
-        net.InvokeRPC(sender, ResultRpc, result);
+        net.InvokeRPC(sender, ResultRpc, TryRecover());
     }
 
     private string TryRecover()
